@@ -32,7 +32,7 @@ public partial class Store
     public Store(string user, string password)
     {
         Users.Add(new UserRec { Id = NextId(), Username = user, Password = password, Name = "مدير النظام", Role = "owner" });
-        Seed();
+        SeedAccount(); SeedPeople(); SeedAttendance(); SeedMessaging(); SeedReports();
     }
 
     /// <summary>One id sequence for every record the server creates.</summary>
@@ -61,6 +61,11 @@ public partial class Store
         SubscriptionType = SubscriptionType, SubscriptionEnd = SubscriptionEnd, SmsBalance = SmsBalance,
     };
 
-    /// <summary>Seed data each area adds to (stages, reference data); runs once at start.</summary>
-    partial void Seed();
+    // Seed data of each area (stages, reference data), run once at start in this order; each area
+    // implements its own in its Store.<Area>.cs.
+    partial void SeedAccount();
+    partial void SeedPeople();
+    partial void SeedAttendance();
+    partial void SeedMessaging();
+    partial void SeedReports();
 }
