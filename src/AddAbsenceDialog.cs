@@ -44,7 +44,7 @@ namespace MidaLix.Views
             // Transparency and no system decorations let the rounded card with its shadow be the
             // only visible frame.
             TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-            SystemDecorations = SystemDecorations.None;
+            WindowDecorations = WindowDecorations.None;
 
             var c = new StackPanel { Margin = new Thickness(24, 20), Spacing = 10 };
             c.Children.Add(new TextBlock { Text = "اضافة الغياب", FontSize = 19, FontWeight = FontWeight.ExtraBold, Foreground = Tok("TextPrimary") });
@@ -131,6 +131,36 @@ namespace MidaLix.Views
 
         private DateTime SelectedDate() => _date.ValueOrToday;
 
+        /// <summary>
+        /// Hands the selected students to the main window's send screen, one recipient each with
+        /// the date tokens filled in (as AddNoteDialog does); without a MainWindow nothing is sent.
+        /// </summary>
+        private void SendToParents()
+        {
+            if (_students.Count == 0) return;
+            var d = SelectedDate();
+            string hijri = Ui.HijriDate(d);
+            string day = Ui.DayName(d);
+            var recipients = _students.Select(s => new ComposeRecipient
+            {
+                Name = s.name,
+                Mobile = s.parentMobile,
+                Tokens = new Dictionary<string, string>
+                {
+                    ["{FullName}"] = s.name,
+                    ["{First}"] = Ui.FirstName(s.name),
+                    ["{SchoolName}"] = ApiClient.Instance.SchoolName,
+                    ["{date}"] = hijri,
+                    ["{dayname}"] = day
+                }
+            }).ToList();
+            if ((Owner as MainWindow ?? (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow) is MainWindow w)
+            {
+                w.NavigateToSend(recipients, "student");
+                Close(true);
+            }
+        }
+
         private async Task AddAbsence()
         {
             // An empty selection closes the dialog with false and sends no request.
@@ -151,7 +181,7 @@ namespace MidaLix.Views
                 if (string.IsNullOrEmpty(periods))
                 {
                     var pw = TopLevel.GetTopLevel(this) as Window;
-                    if (pw is not null) await new ConfirmDialog("الحصص", "يرجى تحديد الحصص.", "حسناً", dangerConfirm: false, cancelLabel: "إلغاء").ShowDialog<bool>(pw);
+                    if (pw is not null) await new ConfirmDialog("الحصص", "يرجى تحديد الحصص.", "حسناً", danger: false, cancelText: "إلغاء").ShowDialog<bool>(pw);
                     return;
                 }
                 // The prefix marks the list as periods once it is merged into the notes text.
@@ -170,7 +200,7 @@ namespace MidaLix.Views
             if (win is not null)
                 await new ConfirmDialog(res.IsSuccessStatusCode ? "تمت الإضافة ✓" : "تعذّر",
                     res.IsSuccessStatusCode ? $"تم تسجيل الغياب لـ {Ar.Num(_students.Count)} طالباً." : "تعذّر تسجيل الغياب.",
-                    "حسناً", dangerConfirm: false, cancelLabel: "إلغاء").ShowDialog<bool>(win);
+                    "حسناً", danger: false, cancelText: "إلغاء").ShowDialog<bool>(win);
             // The dialog closes only on success. On failure it stays open with the inputs intact
             // so the user can retry.
             if (res.IsSuccessStatusCode) Close(true);

@@ -47,7 +47,7 @@ public class AddBehaviorConfirmDialog : Window
         // shadow to draw.
         Background = Brushes.Transparent;
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         var stack = new StackPanel { Margin = new Thickness(24, 22), Spacing = 14 };
 

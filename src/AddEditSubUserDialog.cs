@@ -75,7 +75,7 @@ public class AddEditSubUserDialog : FormDialog
         // Transparent window with no system frame so the rounded, shadowed border below is the
         // visible edge.
         Background = Brushes.Transparent; TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         var form = new StackPanel { Spacing = 11 };
 

@@ -42,7 +42,7 @@ namespace MidaLix.Views
             // Transparent background and no system decorations, so the rounded, shadowed Border
             // below forms the visible window frame.
             TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-            SystemDecorations = SystemDecorations.None;
+            WindowDecorations = WindowDecorations.None;
 
             var c = new StackPanel { Margin = new Thickness(24, 20), Spacing = 10 };
             c.Children.Add(new TextBlock { Text = "اضافة التأخير", FontSize = 19,
@@ -163,6 +163,36 @@ namespace MidaLix.Views
         /// ValueOrToday falls back to today when no date has been picked.
         /// </summary>
         private DateTime SelectedDate() => _date.ValueOrToday;
+
+        /// <summary>
+        /// Hands the selected students to the main window's send screen, one recipient each with
+        /// the date tokens filled in (as AddNoteDialog does); without a MainWindow nothing is sent.
+        /// </summary>
+        private void SendToParents()
+        {
+            if (_students.Count == 0) return;
+            var d = SelectedDate();
+            string hijri = Ui.HijriDate(d);
+            string day = Ui.DayName(d);
+            var recipients = _students.Select(s => new ComposeRecipient
+            {
+                Name = s.name,
+                Mobile = s.mobile,
+                Tokens = new Dictionary<string, string>
+                {
+                    ["{FullName}"] = s.name,
+                    ["{First}"] = Ui.FirstName(s.name),
+                    ["{SchoolName}"] = ApiClient.Instance.SchoolName,
+                    ["{date}"] = hijri,
+                    ["{dayname}"] = day
+                }
+            }).ToList();
+            if ((Owner as MainWindow ?? (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow) is MainWindow w)
+            {
+                w.NavigateToSend(recipients, "student");
+                Close(true);
+            }
+        }
 
         private async Task AddLate()
         {

@@ -48,7 +48,7 @@ public class AddNoteDialog : FormDialog
         FontSize = 13;
         Background = Brushes.Transparent;
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         var stack = new StackPanel { Margin = new Thickness(24, 20), Spacing = 9 };
         stack.Children.Add(new TextBlock { Text = "إضافة ملاحظة أو إذن", FontSize = 19, FontWeight = FontWeight.ExtraBold, Foreground = Tok("TextPrimary") });
@@ -211,7 +211,7 @@ public class AddNoteDialog : FormDialog
                 ["{dayname}"] = day
             }
         }).ToList();
-        if (Avalonia.Controls.TopLevel.GetTopLevel(this) is MainWindow w)
+        if ((Owner as MainWindow ?? (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow) is MainWindow w)
         {
             // Close(true) comes after navigation so the send screen already holds the recipients
             // when this dialog goes away.

@@ -83,7 +83,7 @@ namespace MidaLix.Views
             _cmbType = NewFilterCombo();
             _cmbType.MaxDropDownHeight = 300;
             _cmbType.SelectionChanged += (_, _) => Render();
-            _range = new HijriDateRangePopover(includeDay: true);
+            _range = new HijriDateRangePopover(defaultToday: true);
             _range.Applied += () => Render();
 
             var fields = new List<(string, Control)> { ("الاسم", _search), ("الصف", _cmbClass), ("الفصل", _cmbSection) };

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Media;
 using MidaLix.Services;
-using MidaLix.Controls;
 
 namespace MidaLix.Views;
 

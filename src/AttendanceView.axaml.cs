@@ -50,7 +50,7 @@ public partial class AttendanceView : UserControl
         _chkAll = this.FindControl<CheckBox>("ChkAll")!;
         _selCount = this.FindControl<TextBlock>("SelCount")!;
         _btnClear = this.FindControl<Button>("BtnClear")!;
-        _btnClear.Content = IconText(MaterialIconKind.BroomCut, "تفريغ", 14, Tok("TextMuted"));
+        _btnClear.Content = IconText(MaterialIconKind.Broom, "تفريغ", 14, Tok("TextMuted"));
         _btnAbsence = this.FindControl<Button>("BtnAbsence")!;
 
         _cmbClass.SelectionChanged += async (_, _) => await LoadStudents();

@@ -27,7 +27,7 @@ namespace MidaLix.Views
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
             FlowDirection = FlowDirection.RightToLeft;
             FontFamily = new FontFamily("avares://MidaLix/Assets/Fonts/Rubik.ttf#Rubik");
-            FontSize = 13; Background = Brushes.White; SystemDecorations = SystemDecorations.None;
+            FontSize = 13; Background = Brushes.White; WindowDecorations = WindowDecorations.None;
 
             var panel = new StackPanel { Margin = new Thickness(22, 20), Spacing = 12 };
             panel.Children.Add(new TextBlock { Text = "تغيير كلمة المرور", FontSize = 15, FontWeight = FontWeight.Bold });

@@ -38,7 +38,7 @@ namespace MidaLix.Views
             // A transparent background, no system chrome and the transparency hint let the rounded
             // card and its drop shadow draw over the desktop; the 16 margin on the card leaves
             // room for the shadow.
-            FontSize = 13; Background = Brushes.Transparent; SystemDecorations = SystemDecorations.None;
+            FontSize = 13; Background = Brushes.Transparent; WindowDecorations = WindowDecorations.None;
             TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
 
             var panel = new StackPanel { Margin = new Thickness(24, 22), Spacing = 14 };

@@ -49,7 +49,7 @@ public class ConfirmDialog : Window
         // With a transparent window and no system decorations, the 16 dip margin on the card
         // border is the space where the drop shadow is drawn.
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         // Each StackPanel row is laid out right to left because the window sets
         // FlowDirection.RightToLeft.

@@ -64,7 +64,7 @@ public class CropImageDialog : Window
         FontSize = 13;
         Background = Brushes.Transparent;
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         // Uniform scale so the whole image fits the square preview.
         double scale = Math.Min(View / _src.PixelSize.Width, View / _src.PixelSize.Height);

@@ -38,7 +38,7 @@ public class CustomScheduleDialog : FormDialog
         WindowStartupLocation = WindowStartupLocation.CenterOwner; FlowDirection = FlowDirection.RightToLeft;
         FontFamily = new FontFamily("avares://MidaLix/Assets/Fonts/Rubik.ttf#Rubik"); FontSize = 13;
         Background = Brushes.Transparent; TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         var panel = new StackPanel { Margin = new Thickness(24, 22), Spacing = 9 };
         panel.Children.Add(HeaderWithClose(Title!));

@@ -5,7 +5,6 @@ using Avalonia.Media;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using MidaLix.Services;
-using MidaLix.Controls;
 
 namespace MidaLix.Views;
 

@@ -49,7 +49,7 @@ public class EditAttendanceDialog : FormDialog
         // The window itself is transparent and undecorated so that the rounded, shadowed border
         // below forms the visible dialog edge. The 16 margin leaves room for the shadow.
         TransparencyLevelHint = new[] { Avalonia.Controls.WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         var panel = new StackPanel { Margin = new Thickness(24, 20), Spacing = 9 };
 

@@ -25,7 +25,7 @@ public class EditBehaviorDialog : FormDialog
     private NumericUpDown _degree = null!, _deduction = null!;
     private TextBox _notes = null!;
 
-    private static readonly string[] Positives =
+    internal static readonly string[] Positives =
     {
         "مشاركة الطالب في ثلاثة أنشطة مدرسية بصورة إيجابية",
         "تحسّن سلوك الطالب خلال أسبوع بعد إحضار تقرير من وحدة الخدمات الإرشادية",
@@ -50,7 +50,7 @@ public class EditBehaviorDialog : FormDialog
         FontFamily = new FontFamily("avares://MidaLix/Assets/Fonts/Rubik.ttf#Rubik");
         FontSize = 13;
         Background = Brushes.Transparent; TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
         var panel = new StackPanel { Margin = new Thickness(24, 20), Spacing = 9 };
         panel.Children.Add(new TextBlock { Text = "تعديل السلوك", FontSize = 19, FontWeight = FontWeight.ExtraBold, Foreground = Tok("TextPrimary") });
         panel.Children.Add(new TextBlock { Text = rec.StudentName, FontSize = 13.5, Foreground = Tok("TextMuted") });
@@ -79,7 +79,7 @@ public class EditBehaviorDialog : FormDialog
                                          Background = Tok("InputBg"), BorderBrush = Tok("InputBorder"), FormatString = "0" };
         panel.Children.Add(Row2(Field("الدرجة", _degree), Field("الحسم", _deduction)));
 
-        _date = new HijriDatePopover(rec.Date, allFuture: false) { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Right };
+        _date = new HijriDatePopover(rec.Date) { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Right };
         panel.Children.Add(Field("التاريخ", _date));
 
         _role = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch, MaxDropDownHeight = 260,
@@ -264,7 +264,7 @@ public class EditBehaviorDialog : FormDialog
     }
 
     /// <summary>لائحة تنظيم الحياة المدرسية — أدوار المخالفة (حسب القاعدة).</summary>
-    private static readonly string[] SchoolRoles =
+    internal static readonly string[] SchoolRoles =
     {
         "التنبيه الشفهي الانفرادي من المعلم والإدارة مباشرة وبأسلوب تربوي",
         "التنبيه الشفهي الانفرادي للمرة الثانية من المعلم وإدارة المدرسة بأسلوب تربوي",

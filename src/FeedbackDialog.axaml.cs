@@ -57,7 +57,7 @@ public class FeedbackDialog : FormDialog
         // Transparency, no system frame and the outer margin work together: the 16-pixel margin
         // leaves room for the shadow around the card to show.
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         var content = new Panel();
         _form = BuildForm();

@@ -102,7 +102,7 @@ namespace MidaLix.Views
             // visible frame, and Escape or the close button close it.
             Background = Brushes.Transparent;
             TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-            SystemDecorations = SystemDecorations.None;
+            WindowDecorations = WindowDecorations.None;
 
             // AddColumn only touches _selected, so it can run before _selPanel exists. The list is
             // drawn by the RenderSelected call at the end of the constructor.

@@ -70,7 +70,7 @@ public class FormBuilderDialog : Window
         // Its 16 margin leaves transparent room around the card for the box shadow.
         Background = Brushes.Transparent;
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         // ستارة خافتة خلف النافذة ما دامت مفتوحة.
         Opened += (_, _) => { if (Owner is Window o) _scrim = Modal.AttachScrim(o); };

@@ -1,4 +1,4 @@
-using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Threading.Tasks; using Avalonia; using Avalonia.Controls; using Avalonia.Media; using MidaLix.Services; using Material.Icons; using Material.Icons.Avalonia;
+using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Threading.Tasks; using Avalonia; using Avalonia.Controls; using Avalonia.Media; using MidaLix.Services; using Material.Icons; using Material.Icons.Avalonia; using Avalonia.Platform.Storage;
 namespace MidaLix.Views;
 public class FormResultsView : UserControl
 {

@@ -32,7 +32,7 @@ public class FormSendDialog : Window
         Background = Brush.Parse("#f7f8fa");
         // Without system decorations there is no title bar close button; Escape and the cancel
         // button both close with false.
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         var body = new StackPanel { Spacing = 12 };
         body.Children.Add(Lbl("المستلمون"));

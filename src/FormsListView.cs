@@ -120,7 +120,7 @@ public class FormsListView : UserControl
                         {
                             Width = 64, Height = 64, CornerRadius = new CornerRadius(16),
                             Background = Res("BrandTint"), HorizontalAlignment = HorizontalAlignment.Center,
-                            Child = new MaterialIcon { Kind = MaterialIconKind.AssignmentOutline, Width = 30, Height = 30, Foreground = Res("BrandPrimary"),
+                            Child = new MaterialIcon { Kind = MaterialIconKind.ClipboardTextOutline, Width = 30, Height = 30, Foreground = Res("BrandPrimary"),
                                 HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
                         },
                         new TextBlock { Text = "لا توجد نماذج بعد", FontSize = 15, FontWeight = FontWeight.Bold, Foreground = Res("TextSecondary"), HorizontalAlignment = HorizontalAlignment.Center },
@@ -334,7 +334,7 @@ public class FormsListView : UserControl
     private Task Info(string t, string m)
     {
         if (TopLevel.GetTopLevel(this) is not Window owner) return Task.CompletedTask;
-        return new ConfirmDialog(t, m, "حسناً", showCancel: false).ShowDialog<bool>(owner);
+        return new ConfirmDialog(t, m, "حسناً", cancelText: null).ShowDialog<bool>(owner);
     }
 
     private async Task<bool> Confirm(string m)
@@ -342,6 +342,6 @@ public class FormsListView : UserControl
         // With no owner window this counts as declining, so actions that need confirmation never
         // go ahead.
         if (TopLevel.GetTopLevel(this) is not Window owner) return false;
-        return await new ConfirmDialog("تأكيد", m, "موافق", showCancel: true, cancelText: "إلغاء").ShowDialog<bool>(owner);
+        return await new ConfirmDialog("تأكيد", m, "موافق", cancelText: "إلغاء").ShowDialog<bool>(owner);
     }
 }

@@ -28,7 +28,7 @@ public class HealthTransferDialog : FormDialog
         FontFamily = new FontFamily("avares://MidaLix/Assets/Fonts/Rubik.ttf#Rubik"); FontSize = 13.0;
         Background = Brushes.Transparent;
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         string hToday = Ui.HijriDate(DateTime.Today);
         string gToday = DateTime.Today.ToString("yyyy-MM-dd");

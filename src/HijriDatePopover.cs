@@ -2,7 +2,6 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using MidaLix.Controls;
 using MidaLix.Services;
 
 namespace MidaLix.Views;
@@ -101,4 +100,9 @@ public partial class HijriDatePopover : Button
     /// Callers needing a definite date get today whenever the selection is incomplete or invalid.
     /// </summary>
     public DateTime ValueOrToday => Value ?? DateTime.Today;
+
+    /// <summary>The button's face: the chosen Hijri date, or a prompt while unset.</summary>
+    private Control Label() => Value is DateTime v
+        ? DatePopoverChrome.Label(Ui.HijriDate(v), Tok("TextPrimary"), Tok("TextMuted"))
+        : DatePopoverChrome.Label("اختر التاريخ", Tok("TextMuted"), Tok("TextMuted"));
 }

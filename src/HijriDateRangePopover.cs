@@ -89,6 +89,11 @@ public partial class HijriDateRangePopover : Button
     /// </summary>
     public void Clear() { DateCombos.Reset(_fd, _fm, _fy); DateCombos.Reset(_td, _tm, _ty); Content = Label(); }
 
+    /// <summary>The button's face: the chosen range, or a prompt while either end is unset.</summary>
+    private Control Label() => From == null || To == null
+        ? DatePopoverChrome.Label("اختر الفترة", Tok("TextMuted"), Tok("TextMuted"))
+        : DatePopoverChrome.Label(From == To ? HijriText(_fd, _fm, _fy) : HijriText(_fd, _fm, _fy) + " — " + HijriText(_td, _tm, _ty), Tok("TextPrimary"), Tok("TextMuted"));
+
     /// <summary>Hijri date text from the day/month/year combo boxes (— if unset).</summary>
     internal static string HijriText(ComboBox d, ComboBox m, ComboBox y)
     {

@@ -51,7 +51,7 @@ public class ImportPreviewDialog : Window
         FontSize = 13;
         Background = Brushes.Transparent;
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None; // بلا شريط ويندوز افتراضي — العنوان داخل البطاقة
+        WindowDecorations = WindowDecorations.None; // بلا شريط ويندوز افتراضي — العنوان داخل البطاقة
 
         var root = new DockPanel { Margin = new Thickness(18, 16) };
 

@@ -38,7 +38,7 @@ namespace MidaLix.Views
             // below is the visible card, and its 16 margin leaves room for the shadow.
             Background = Brushes.Transparent;
             TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-            SystemDecorations = SystemDecorations.None;
+            WindowDecorations = WindowDecorations.None;
 
             var root = new StackPanel { Margin = new Thickness(24, 22), Spacing = 14 };
             var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 13 };
@@ -48,7 +48,7 @@ namespace MidaLix.Views
                 Background = Tok("WarnBg"), VerticalAlignment = VerticalAlignment.Top,
                 Child = new MaterialIcon
                 {
-                    Kind = MaterialIconKind.AlertTriangle, Width = 22, Height = 22,
+                    Kind = MaterialIconKind.Alert, Width = 22, Height = 22,
                     Foreground = Tok("WarnIcon"),
                     HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center
                 }

@@ -34,7 +34,7 @@ namespace MidaLix.Views
             FontSize = 13;
             Background = Brushes.Transparent;
             TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-            SystemDecorations = SystemDecorations.None;
+            WindowDecorations = WindowDecorations.None;
 
             var root = new StackPanel { Margin = new Thickness(24, 22), Spacing = 14 };
             root.Children.Add(new TextBlock

@@ -32,7 +32,7 @@ public class LateCalcDialog : FormDialog
         // Transparent window without system decorations lets the rounded, shadowed Border below
         // act as the visible frame; the Border's margin leaves room for its shadow.
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         var now = DateTime.Now;
         var panel = new StackPanel { Margin = new Thickness(24, 22), Spacing = 10 };

@@ -87,7 +87,7 @@ public class LetterComposeDialog : FormDialog
         // The window itself is transparent and has no system chrome. The bordered card below draws
         // the visible frame and its shadow.
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         var bg = new StackPanel { Margin = new Thickness(20, 16), Spacing = 10 };
         bg.Children.Add(new TextBlock { Text = "خطاب مرن", FontSize = 19, FontWeight = FontWeight.ExtraBold, Foreground = Res("TextPrimary") });

@@ -59,7 +59,7 @@ namespace MidaLix.Views
             // A transparent window, with no system decorations, lets only the rounded card and its
             // shadow show.
             TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-            SystemDecorations = SystemDecorations.None;
+            WindowDecorations = WindowDecorations.None;
             _determinate = determinate;
 
             var back = new Ellipse

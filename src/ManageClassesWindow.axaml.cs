@@ -42,7 +42,7 @@ public class ManageClassesWindow : Window, IDialogVeil
         FontSize = 13;
         Background = Brushes.Transparent;
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         // نفس أسلوب النوافذ الأخرى: بطاقة مرفوعة بظل فوق شاشة معتمة، لا تمتلئ الشاشة.
         var panel = new DockPanel { Margin = new Thickness(20, 16) };
@@ -57,7 +57,7 @@ public class ManageClassesWindow : Window, IDialogVeil
 
         var btns = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center };
         Grid.SetColumn(btns, 1);
-        var merge = new Button { Content = BtnContent(MaterialIconKind.MergeAlt, "دمج الطلاب", Brushes.White), Height = 38, FontSize = 13.5, FontWeight = FontWeight.Bold };
+        var merge = new Button { Content = BtnContent(MaterialIconKind.Merge, "دمج الطلاب", Brushes.White), Height = 38, FontSize = 13.5, FontWeight = FontWeight.Bold };
         merge.Classes.Add("primary"); merge.Click += (_, _) => MergeAsync();
         var delAll = new Button { Content = BtnContent(MaterialIconKind.DeleteForeverOutline, "حذف الكل", Tok("Danger")), Height = 38, FontSize = 13.5, FontWeight = FontWeight.Bold };
         delAll.Classes.Add("dangerOutline"); delAll.Click += (_, _) => DeleteAllAsync();
@@ -380,7 +380,7 @@ public class ManageClassesWindow : Window, IDialogVeil
     {
         var dlg = new ConfirmDeleteDialog(c.Name,
             "سيُحذف هذا الصف وجميع ارتباطاته نهائياً، ولا يمكن التراجع عن هذا الإجراء.",
-            subNote: c.Total > 0 ? "يرتبط بهذا الصف " + Ar.Num(c.Total) + " طالباً سيبقَون دون صف (لا تُحذف بياناتهم)." : null);
+            warning: c.Total > 0 ? "يرتبط بهذا الصف " + Ar.Num(c.Total) + " طالباً سيبقَون دون صف (لا تُحذف بياناتهم)." : null);
         if (!await ConfirmVeiledAsync(dlg)) return;
         await ApiClient.Instance.RemoveClassAsync(c.Id);
         await ReloadAsync();
@@ -393,7 +393,7 @@ public class ManageClassesWindow : Window, IDialogVeil
         int count = c.Sections.FirstOrDefault(s => s.SectionId == sectionId)?.Count ?? 0;
         var dlg = new ConfirmDeleteDialog("الفصل " + sectionName,
             "سيُحذف هذا الفصل من «" + c.Name + "» نهائياً، ولا يمكن التراجع عن هذا الإجراء.",
-            subNote: count > 0 ? "يرتبط بهذا الفصل " + Ar.Num(count) + " طالباً سيبقَون في صفهم دون فصل." : null);
+            warning: count > 0 ? "يرتبط بهذا الفصل " + Ar.Num(count) + " طالباً سيبقَون في صفهم دون فصل." : null);
         if (!await ConfirmVeiledAsync(dlg)) return;
         await ApiClient.Instance.RemoveSectionFromClassAsync(c.Id, sectionId);
         await ReloadAsync();
@@ -452,8 +452,8 @@ public class ManageClassesWindow : Window, IDialogVeil
         const string title1 = "كل الصفوف والفصول";
         var dlg = new ConfirmDeleteDialog(title1,
             "سيُحذف كل الصفوف والفصول في هذه المرحلة نهائياً، ولا يمكن التراجع عن هذا الإجراء.",
-            subNote: "يبقى جميع الطلاب دون صف أو فصل (لا تُحذف بياناتهم).",
-            yesText: "نعم، احذف الكل");
+            warning: "يبقى جميع الطلاب دون صف أو فصل (لا تُحذف بياناتهم).",
+            confirmText: "نعم، احذف الكل");
         if (!await ConfirmVeiledAsync(dlg)) return;
         // The whole stage id is sent, so this covers every class in the current stage, not just
         // the ones shown or selected.

@@ -37,6 +37,64 @@ public class MergeSectionsDialog : FormDialog
     private readonly Button _merge;
     private readonly List<(CheckBox Check, int SectionId, int Count)> _checks = new();
 
+    public MergeSectionsDialog(List<ClassOverviewDto> classes)
+    {
+        _classes = classes;
+        Title = "دمج الفصول";
+        Width = 460; SizeToContent = SizeToContent.Height; CanResize = false;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        FlowDirection = FlowDirection.RightToLeft;
+        FontFamily = new FontFamily("avares://MidaLix/Assets/Fonts/Rubik.ttf#Rubik");
+        FontSize = 13;
+        Background = Brushes.Transparent;
+        TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
+        WindowDecorations = WindowDecorations.None;
+
+        ComboBox Combo() => new()
+        {
+            HorizontalAlignment = HorizontalAlignment.Stretch, Height = 44, CornerRadius = new CornerRadius(10),
+            Background = Tok("InputBg"), BorderBrush = Tok("InputBorder"), FontSize = 13.5, VerticalContentAlignment = VerticalAlignment.Center,
+        };
+        _cmbClass = Combo();
+        foreach (var c in classes) _cmbClass.Items.Add(new ComboBoxItem { Content = c.Name, Tag = c });
+        _cmbTarget = Combo();
+        _sectionsBox = new StackPanel();
+        _hint = new TextBlock { FontSize = 12.5, TextWrapping = TextWrapping.Wrap };
+        _merge = new Button { Classes = { "primary" }, Content = "دمج", Height = 44, Padding = new Thickness(18, 0) };
+        var cancel = new Button { Classes = { "secondary" }, Content = "إلغاء", Height = 44, Padding = new Thickness(18, 0) };
+
+        var stack = new StackPanel { Margin = new Thickness(22, 20), Spacing = 14 };
+        stack.Children.Add(new TextBlock { Text = "دمج الفصول", FontSize = 19, FontWeight = FontWeight.ExtraBold, Foreground = Tok("TextPrimary") });
+        stack.Children.Add(new TextBlock { Text = "انقل طلاب الفصول المحدّدة إلى فصل واحد داخل الصف نفسه.", FontSize = 13.5, Foreground = Tok("TextMuted"), TextWrapping = TextWrapping.Wrap });
+        stack.Children.Add(Field("الصف", _cmbClass));
+        stack.Children.Add(Field("الفصول المراد دمجها", new Border
+        {
+            BorderBrush = Tok("InputBorder"), BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10),
+            Child = new ScrollViewer { MaxHeight = 240, Content = _sectionsBox },
+        }));
+        stack.Children.Add(Field("الفصل الهدف", _cmbTarget));
+        stack.Children.Add(_hint);
+        var btns = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, HorizontalAlignment = HorizontalAlignment.Left };
+        btns.Children.Add(_merge); btns.Children.Add(cancel);
+        stack.Children.Add(btns);
+
+        Content = new Border
+        {
+            Background = Brushes.White, BorderBrush = Tok("CardBorder"), BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(16), ClipToBounds = true, Margin = new Thickness(16),
+            BoxShadow = BoxShadows.Parse("0 24 70 -12 #59000000"), Child = stack
+        };
+
+        _merge.Click += OnConfirm;
+        cancel.Click += OnCancel;
+        KeyDown += OnKey;
+        // FormDialog already dims the owner, so OnOpened/OnClosed stay unwired.
+        _cmbClass.SelectedIndex = classes.Count > 0 ? 0 : -1;
+        BuildSections();
+        _cmbClass.SelectionChanged += OnClassChanged;
+        _cmbTarget.SelectionChanged += OnTargetChanged;
+    }
+
     private static Control Field(string label, Control input)
     {
         var p = new StackPanel { Spacing = 5 };

@@ -61,7 +61,7 @@ public class MessagesLogView : UserControl
         var bar = new Grid { ColumnDefinitions = new ColumnDefinitions("Auto,Auto,Auto,*,Auto,Auto"), Margin = new Thickness(0, 0, 0, 12) };
         _channelF = Filter(new[] { ("كل القنوات", ""), ("واتساب", "whatsapp"), ("رسالة قصيرة", "sms") }, 140);
         _statusF = Filter(new[] { ("كل الحالات", ""), ("أُرسلت", "sent"), ("فشلت", "failed"), ("بالانتظار", "wait"), ("جارٍ الإرسال", "sending") }, 140);
-        _range = new HijriDateRangePopover(withPresets: false) { Height = 38, Margin = new Thickness(0, 0, 10, 0) };
+        _range = new HijriDateRangePopover() { Height = 38, Margin = new Thickness(0, 0, 10, 0) };
         _range.Applied += () => Render();
         _search = new TextBox
         {

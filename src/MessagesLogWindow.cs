@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Media;
-using MidaLix.Binders.AddComps;
 
 namespace MidaLix.Views;
 

@@ -51,7 +51,7 @@ public class MoveStudentsDialog : FormDialog
         // shadow are visible.
         Background = Brushes.Transparent;
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         var stack = new StackPanel { Margin = new Thickness(22, 20), Spacing = 14 };
         stack.Children.Add(new TextBlock { Text = "نقل الطلاب إلى فصل آخر", FontSize = 19, FontWeight = FontWeight.ExtraBold,

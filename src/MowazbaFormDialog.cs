@@ -174,7 +174,7 @@ public class MowazbaFormDialog : FormDialog
         FontSize = 13;
         Background = Brushes.Transparent;
         TransparencyLevelHint = new[] { Avalonia.Controls.WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         var page = new StackPanel { Margin = new Thickness(20, 16), Spacing = 10 };
         page.Children.Add(new TextBlock

@@ -57,7 +57,7 @@ public class ParentFormDialog : FormDialog
         // The transparent, undecorated window lets the rounded card and its shadow below act as
         // the dialog's only visible frame.
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         var col = new StackPanel { Margin = new Thickness(20, 16), Spacing = 10 };
         col.Children.Add(new TextBlock { Text = title, FontSize = 19, FontWeight = FontWeight.ExtraBold, Foreground = Tok("TextPrimary") });

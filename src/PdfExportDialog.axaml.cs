@@ -40,7 +40,7 @@ public class PdfExportDialog : FormDialog
         FontSize = 13;
         // The window has no system frame or title bar, so the custom header's close button, Cancel
         // and Esc are the only built-in ways out.
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
         // The window itself is transparent so the outer border's rounded corners and its 16-pixel
         // margin, which holds the shadow, show against the desktop.
         Background = Brushes.Transparent;

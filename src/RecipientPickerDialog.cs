@@ -40,7 +40,7 @@ public class RecipientPickerDialog : Window
         FontSize = 13;
         Background = Brushes.Transparent;
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         // Names from preselected entries are kept so the result can carry a name even for ids that
         // the loaded list lacks; a duplicate RefId collapses into one selection.

@@ -50,7 +50,7 @@ public class ReplyDetailDialog : FormDialog
         FontSize = 13;
         Background = Brushes.Transparent;
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         var root = new StackPanel { Spacing = 12 };
         var side = new StackPanel { Spacing = 12 };

@@ -35,7 +35,7 @@ public class ScheduleEditDialog : FormDialog
         // border below act as the visible window frame.
         Background = Brushes.Transparent;
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         var form = new StackPanel { Margin = new Thickness(24, 22), Spacing = 9 };
         form.Children.Add(HeaderWithClose(Title));

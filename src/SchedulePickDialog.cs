@@ -27,7 +27,7 @@ public class SchedulePickDialog : FormDialog
     {
         Title = "جدولة الإرسال"; Width = 420; SizeToContent = SizeToContent.Height; CanResize = false; WindowStartupLocation = WindowStartupLocation.CenterOwner; FlowDirection = FlowDirection.RightToLeft;
         FontFamily = new FontFamily("avares://MidaLix/Assets/Fonts/Rubik.ttf#Rubik"); FontSize = 13;
-        Background = Brushes.Transparent; TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent }; SystemDecorations = SystemDecorations.None;
+        Background = Brushes.Transparent; TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent }; WindowDecorations = WindowDecorations.None;
 
         // One hour ahead of now, so both the date and the time pickers open on the same
         // near-future moment.

@@ -286,7 +286,7 @@ public class SchoolInfoView : UserControl
         if (TopLevel.GetTopLevel(this) is Window top)
             await new ConfirmDialog(r.IsSuccessStatusCode ? "تم ✓" : "تعذّر",
                 r.IsSuccessStatusCode ? "تم حفظ بيانات المدرسة." : "تعذّر الحفظ (متاح لصاحب الحساب فقط).",
-                "حسناً", destructive: false).ShowDialog<bool>(top);
+                "حسناً", danger: false).ShowDialog<bool>(top);
     }
 
     // ===== مساعدات الحقول =====

@@ -26,7 +26,7 @@ public class SendConfirmDialog : FormDialog
         Title = "معاينة الإرسال";
         Width = 480; SizeToContent = SizeToContent.Height; CanResize = false; WindowStartupLocation = WindowStartupLocation.CenterOwner; FlowDirection = FlowDirection.RightToLeft;
         FontFamily = new FontFamily("avares://MidaLix/Assets/Fonts/Rubik.ttf#Rubik"); FontSize = 13;
-        Background = Brushes.Transparent; TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent }; SystemDecorations = SystemDecorations.None;
+        Background = Brushes.Transparent; TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent }; WindowDecorations = WindowDecorations.None;
 
         var outer = new StackPanel { Margin = new Thickness(24, 22), Spacing = 14 };
         outer.Children.Add(new TextBlock { Text = "معاينة الإرسال", FontSize = 19, FontWeight = FontWeight.ExtraBold, Foreground = Tok("TextPrimary") });

@@ -95,7 +95,7 @@ public class SendFromFileView : UserControl
         c.Children.Add(Card("تحديد الأعمدة", cols));
 
         _channel = Green(new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch });
-        _channel.Items.Add(new ComboBoxItem { Content = IconText(MaterialIconKind.WhatsApp, "واتساب", Res("Success")), Tag = "whatsapp" });
+        _channel.Items.Add(new ComboBoxItem { Content = IconText(MaterialIconKind.Whatsapp, "واتساب", Res("Success")), Tag = "whatsapp" });
         _channel.Items.Add(new ComboBoxItem { Content = IconText(MaterialIconKind.Sms, "رسالة SMS", Res("TextMuted")), Tag = "sms" });
         _channel.SelectionChanged += (_, _) => UpdateCount();
         _sender = Green(new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch });

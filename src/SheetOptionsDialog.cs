@@ -44,7 +44,7 @@ public class SheetOptionsDialog : FormDialog
         // shadow show without a square native background behind them.
         Background = Brushes.Transparent;           // custom radius — no native corner square
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None; // our own title bar
+        WindowDecorations = WindowDecorations.None; // our own title bar
 
         var root = new StackPanel { Margin = new Thickness(22, 18), Spacing = 12 };
 

@@ -88,7 +88,7 @@ namespace MidaLix.Views
             var btnRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Margin = new Thickness(0, 4, 0, 0) };
             // The save button's caption always reads "add", even while editing. Only the form
             // title and the overlay text change.
-            var save = new Button { Classes = { "primary" }, Height = 42, Content = IconText(MaterialIconKind.LinkPlusVariant, "إضافة الحساب", Brushes.White), Padding = new Thickness(18, 0) };
+            var save = new Button { Classes = { "primary" }, Height = 42, Content = IconText(MaterialIconKind.LinkVariantPlus, "إضافة الحساب", Brushes.White), Padding = new Thickness(18, 0) };
             save.Click += async (_, _) => await Save();
             _cancelEdit = new Button { Content = "إلغاء التعديل", Classes = { "secondary" }, Height = 42, IsVisible = false };
             _cancelEdit.Click += (_, _) => ResetForm();
@@ -408,13 +408,13 @@ namespace MidaLix.Views
             // Without a hosting Window there is nowhere to show the dialog, so the message is
             // silently dropped.
             if (TopLevel.GetTopLevel(this) is not Window w) return Task.CompletedTask;
-            return new ConfirmDialog(t, m, okText: "حسناً", cancel: false).ShowDialog<bool>(w);
+            return new ConfirmDialog(t, m, confirmText: "حسناً", cancelText: null).ShowDialog<bool>(w);
         }
 
         private async Task<bool> Confirm(string m)
         {
             if (TopLevel.GetTopLevel(this) is not Window w) return false;
-            return await new ConfirmDialog("تأكيد", m, okText: "نعم", cancel: true).ShowDialog<bool>(w);
+            return await new ConfirmDialog("تأكيد", m, confirmText: "نعم").ShowDialog<bool>(w);
         }
     }
 }

@@ -38,7 +38,7 @@ public class StagePickerDialog : FormDialog
         // form the visible frame.
         Background = Brushes.Transparent;
         TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         var body = new StackPanel { Margin = new Thickness(22, 20), Spacing = 12 };
         body.Children.Add(new TextBlock

@@ -199,7 +199,7 @@ public class StagesView : UserControl
     {
         if (TopLevel.GetTopLevel(this) is not Window win) return;
         var confirm = await new ConfirmDialog("حذف " + (kind == "stage" ? "المرحلة" : kind == "class" ? "الصف" : "الفصل"),
-            $"هل تريد حذف \"{current}\"؟", "حذف", destructive: true, "إلغاء").ShowDialog<bool>(win);
+            $"هل تريد حذف \"{current}\"؟", "حذف", danger: true, "إلغاء").ShowDialog<bool>(win);
         // Deletion goes ahead only after an explicit confirmation in the dialog.
         if (!confirm) return;
         if (kind == "stage")
@@ -238,7 +238,7 @@ public class StagesView : UserControl
     {
         if (TopLevel.GetTopLevel(this) is not Window win) return Task.CompletedTask;
         // The confirm dialog is reused as a message box; its result is discarded.
-        return new ConfirmDialog(title, msg, "حسناً", destructive: false, "إلغاء").ShowDialog<bool>(win);
+        return new ConfirmDialog(title, msg, "حسناً", danger: false, "إلغاء").ShowDialog<bool>(win);
     }
 
     /// <summary>

@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Media;
 using System.Threading.Tasks;
 using Avalonia;
+using Avalonia.Platform.Storage;
 using Material.Icons;
 using MidaLix.Services;
 
@@ -38,7 +39,7 @@ public class StudentsView : EntityListView<StudentsView.Student>
          RichRecipient = s => new ComposeRecipient
          {
              Name = s.Name, Mobile = s.Mobile, StudentId = s.Id,
-             Tokens = new() { ["{FullName}"] = s.Name, ["{First}"] = Ui.FirstName(s.Name),
+             Tokens = new Dictionary<string, string> { ["{FullName}"] = s.Name, ["{First}"] = Ui.FirstName(s.Name),
                               ["{Class}"] = s.ClassName ?? "", ["{Section}"] = s.Section ?? "",
                               ["{SchoolName}"] = ApiClient.Instance.SchoolName,
                               ["{date}"] = Ui.HijriDate(DateTime.Today), ["{dayname}"] = Ui.DayName(DateTime.Today) }
@@ -151,7 +152,7 @@ public class StudentsView : EntityListView<StudentsView.Student>
 
         // التخزين شريحةً شريحة مع عرض تقدّم ⸺ استيرادٌ واحدٌ كبير كان يوقف الواجهة طويلاً
         // فيبدو العرض كأنه لا يستجيب.
-        var prog = new LoadingDialog("استيراد الطلاب", "جارٍ إضافة الطلاب…", progress: true);
+        var prog = new LoadingDialog("استيراد الطلاب", "جارٍ إضافة الطلاب…", determinate: true);
         prog.Show(win);
         int imported = 0, skipped = 0, done = 0; var total = selected.Count; var failed = false;
         // Rows go to the server in slices of 20 so the progress dialog can advance between calls;
@@ -193,7 +194,7 @@ public class StudentsView : EntityListView<StudentsView.Student>
         var dlg = new MoveStudentsDialog(sel.Count, fromName);
         if (!await dlg.ShowDialog<bool>(win)) return;
 
-        var prog = new LoadingDialog("نقل الطلاب", "جارٍ نقل " + Ar.Num(sel.Count) + " طالباً…", progress: true);
+        var prog = new LoadingDialog("نقل الطلاب", "جارٍ نقل " + Ar.Num(sel.Count) + " طالباً…", determinate: true);
         prog.Show(win);
         int moved;
         try

@@ -186,7 +186,7 @@ public class SubUsersView : UserControl
     private Task Info(string title, string msg)
     {
         if (TopLevel.GetTopLevel(this) is not Window w) return Task.CompletedTask;
-        return new ConfirmDialog(title, msg, "حسناً", cancelLabel: "إلغاء").ShowDialog<bool>(w);
+        return new ConfirmDialog(title, msg, "حسناً", cancelText: "إلغاء").ShowDialog<bool>(w);
     }
 
     private static TextBlock Th(string t, int col)

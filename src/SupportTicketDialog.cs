@@ -39,7 +39,7 @@ namespace MidaLix.Views
             // corners and shadow; the inner margin of 16 leaves room for that shadow.
             Background = Brushes.Transparent;
             TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-            SystemDecorations = SystemDecorations.None;
+            WindowDecorations = WindowDecorations.None;
 
             var root = new DockPanel();
 
@@ -118,7 +118,7 @@ namespace MidaLix.Views
             {
                 var view = new Button
                 {
-                    Content = SupportView.IconLabel(MaterialIconKind.PaperclipVertical, "عرض الصورة المرفقة", SupportView.Res("BrandPrimary"), 15),
+                    Content = SupportView.IconLabel(MaterialIconKind.Paperclip, "عرض الصورة المرفقة", SupportView.Res("BrandPrimary"), 15),
                     Background = Brushes.Transparent, BorderThickness = new Thickness(0), Padding = new Thickness(0), Foreground = SupportView.Res("BrandPrimary"),
                     HorizontalAlignment = HorizontalAlignment.Right, Cursor = new Cursor(StandardCursorType.Hand)
                 };

@@ -37,7 +37,7 @@ public class TableBuilderDialog : FormDialog
         // No system frame and a transparent window let the rounded, shadowed border below act as
         // the window edge.
         TransparencyLevelHint = [WindowTransparencyLevel.Transparent];
-        SystemDecorations = SystemDecorations.None;
+        WindowDecorations = WindowDecorations.None;
 
         var root = new StackPanel { Margin = new Thickness(20, 16), Spacing = 12 };
         root.Children.Add(new TextBlock { Text = "بنّاء جدول داخل الخطاب", FontSize = 19,

@@ -69,7 +69,7 @@ namespace MidaLix.Views
         }
 
         // Builds a Gregorian DateTime from Hijri y/m/d (clamping the day to the month) + time.
-        public static DateTime FromHijri(int y, int m, int d, int h, int min)
+        public static DateTime FromHijri(int y, int m, int d, int h = 0, int min = 0)
         {
             try
             {

@@ -36,7 +36,7 @@ namespace MidaLix.Views
             // A transparent window with no system decorations lets the rounded card's margin and
             // shadow show as a floating card with no OS frame.
             TransparencyLevelHint = new[] { WindowTransparencyLevel.Transparent };
-            SystemDecorations = SystemDecorations.None;
+            WindowDecorations = WindowDecorations.None;
 
             var root = new StackPanel { Margin = new Thickness(24, 22), Spacing = 14 };
 

@@ -656,6 +656,7 @@ public partial class MainWindow : Window
             "notes" => new Views.AttendanceView("note"),
             "homework" => new Views.DailyRecordView("homework"),
             "results" => new Views.ResultsView(),
+            "violations" => new Views.ViolationsView(),
             "replies" => new Views.RepliesView(),
             "templates"      => new Views.TemplatesView(),
             "whatsapp"      => new Views.WhatsAppLinkView(),

@@ -202,7 +202,7 @@ class Program
             Content = new MidaLix.Views.FormsListView(),
             FlowDirection = Avalonia.Media.FlowDirection.RightToLeft,
             Background = Avalonia.Media.Brushes.White };
-        else if (navKey == "formbuilder") window = new MidaLix.Views.FormBuilderDialog();
+        else if (navKey == "formbuilder") window = new MidaLix.Views.FormBuilderDialog(null);
         else if (navKey == "manageclasses") window = new ManageClassesWindow();
         else if (navKey == "inputdlg") window = new InputDialog("صف جديد", "اسم الصف", "", "مثال: الأول الابتدائي");
         else if (navKey == "behaviorconfirm") window = new AddBehaviorConfirmDialog(2);
@@ -345,7 +345,7 @@ class Program
         else if (navKey == "editlate") window = new MidaLix.Views.EditAttendanceDialog(new MidaLix.Services.AttendanceRecordDto { Id = 1, StudentName = "سعد فهد القحطاني", Status = "late", Type = "تأخر عن حصة", Degree = 1, Notes = "بعذر — الحصة الثالثة — مدة التأخير: 10 دقيقة — تأخر بعد الفسحة", Date = DateTime.Today }, "late");
         else if (navKey == "loading")
         {
-            var ld = new LoadingDialog("استيراد الطلاب", "جارٍ إضافة الطلاب…", cancelable: true);
+            var ld = new LoadingDialog("استيراد الطلاب", "جارٍ إضافة الطلاب…", determinate: true);
             ld.SetProgress(8, 24);
             window = ld;
         }
@@ -356,18 +356,18 @@ class Program
 - إضافة سجلّ التغييرات إلى نافذة التحديث
 - تحسين سرعة فتح قائمة الطلاب
 - إصلاح عدم ظهور تقارير الغياب الأسبوعية",
-                manual: true);
+                update: true);
         }
         else if (navKey == "changelog")
         {
             // Plain-line release notes, to judge how they render in the update dialog.
             window = new UpdateDialog("1.0.9",
                 "الجديد في هذا الإصدار:\n- شاشة «الدعم الفني والتذاكر»: أرسل مشكلة تقنية أو اقتراح تحسين، أرفق صورة، وتابع ردود فريق الدعم وحالة التذكرة\n- عرض تفاصيل التذكرة والمحادثة في نافذة منبثقة بعرض الشاشة\n- نافذة التحديث تعرض الآن أبرز التغييرات في كل إصدار\n- تحسينات وإصلاحات عامة",
-                manual: false);
+                update: false);
         }
         else if (navKey == "updateprogress")
         {
-            var up = new LoadingDialog("جارٍ تحديث إتقان", "يتم تنزيل التحديث…", cancelable: true);
+            var up = new LoadingDialog("جارٍ تحديث إتقان", "يتم تنزيل التحديث…", determinate: true);
             up.SetProgress(43, 100);
             window = up;
         }

@@ -47,7 +47,7 @@ public static class TableExport
         }
     }
 
-    /// <summary>A4 PDF (landscape by default). Arabic-first: cells use Arial and the
+    /// <summary>A4 PDF (landscape by default). Arabic-first: cells use Rubik and the
     /// reading order follows ContentFromRightToLeft.</summary>
     public static void Pdf(string path, string title, string[] headers, List<string[]> rows, PdfHeader? header = null, double[]? weights = null, bool landscape = true)
         => BuildPdf(title, headers, rows, header, weights, landscape).GeneratePdf(path);
@@ -63,7 +63,7 @@ public static class TableExport
             page.Size(landscape ? PageSizes.A4.Landscape() : PageSizes.A4.Portrait());
             page.Margin(1, Q.Unit.Centimetre);
             page.ContentFromRightToLeft();
-            page.DefaultTextStyle(x => x.FontSize(9).FontFamily("Arial"));
+            page.DefaultTextStyle(x => x.FontSize(9).FontFamily("Rubik"));
 
             page.Header().PaddingBottom(8).Column(head =>
             {
