@@ -343,8 +343,10 @@ public static class ReportRoutes
                 return refused != null ? Error(refused, 409) : Results.Ok(new { sent });
             }
         });
-        app.MapGet("/api/forms/{id:int}/responses", (int id, string? name, int? classId, string? section, string? status, int? limit) =>
+        app.MapGet("/api/forms/{id:int}/responses", (int id, string? name, string? classId, string? section, string? status, string? limit) =>
         {
+            int? cls = int.TryParse(classId, out var c0) ? c0 : null;
+            var max = int.TryParse(limit, out var l0) ? l0 : 3000;
             lock (db.Gate)
             {
                 if (FindForm(db, id) is not { } f) return Results.NotFound();
@@ -358,11 +360,11 @@ public static class ReportRoutes
                         Section = s == null ? null : db.Sections.FirstOrDefault(c => c.Id == s.SectionId)?.Name,
                     });
                 }).Where(x => (string.IsNullOrWhiteSpace(name) || (x.Item.StudentName ?? "").Contains(name.Trim(), StringComparison.OrdinalIgnoreCase))
-                    && (classId == null || x.Student?.ClassId == classId)
+                    && (cls == null || x.Student?.ClassId == cls)
                     && (string.IsNullOrWhiteSpace(section) || Store.SectionKey(x.Item.Section) == Store.SectionKey(section))
                     && (status is not ("responded" or "pending") || x.Rec.Responded == (status == "responded")))
                   .Select(x => x.Item).OrderByDescending(x => x.SubmittedAt ?? DateTime.MinValue).ThenBy(x => x.StudentName).ToList();
-                return Results.Ok(new FormResponsesDto { Total = rows.Count, Fields = f.Form.Fields.OrderBy(x => x.Order).ToList(), Items = rows.Take(Math.Max(0, limit ?? 3000)).ToList() });
+                return Results.Ok(new FormResponsesDto { Total = rows.Count, Fields = f.Form.Fields.OrderBy(x => x.Order).ToList(), Items = rows.Take(Math.Max(0, max)).ToList() });
             }
         });
         app.MapGet("/api/forms/{id:int}/stats", (int id) => { lock (db.Gate) return FindForm(db, id) is { } f ? Results.Ok(Store.FormStats(f)) : Results.NotFound(); });

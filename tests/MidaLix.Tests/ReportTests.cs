@@ -19,12 +19,16 @@ public class ReportTests
         return doc.GetPages().Select(p => string.Concat(p.Letters.Select(l => l.Value)).Normalize(NormalizationForm.FormKC)).ToList();
     }
 
-    /// <summary>Text compared without spaces, direction or the joining forms of letters.</summary>
+    /// <summary>
+    /// Text compared without spaces or joining forms, in reading order or in the drawn (visual) order,
+    /// where a lam-alef ligature keeps its reading order.
+    /// </summary>
     private static bool Holds(string page, string text)
     {
         static string Key(string s) => new(s.Normalize(NormalizationForm.FormKC).Where(c => !char.IsWhiteSpace(c)).ToArray());
         var k = Key(text);
-        return Key(page).Contains(k) || Key(page).Contains(new string(k.Reverse().ToArray()));
+        var drawn = System.Text.RegularExpressions.Regex.Replace(new string(k.Reverse().ToArray()), "([اأإآ])ل", "ل$1");
+        return Key(page).Contains(k) || Key(page).Contains(drawn);
     }
 
     private static async Task<int> NewStudentAsync(string name, string mobile = "0551234567")
@@ -40,7 +44,8 @@ public class ReportTests
         var a = await NewStudentAsync("مرن أول");
         var b = await NewStudentAsync("مرن ثان");
         var day = new DateTime(2026, 3, 10);
-        await Api.SaveAbsenceBatchAsync(day, new[] { (a, "غياب بدون عذر", 1m, ""), (a, "غياب بدون عذر", 1m, "") });
+        await Api.SaveAbsenceBatchAsync(day, new[] { (a, "غياب بدون عذر", 1m, "") });
+        await Api.SaveAbsenceBatchAsync(day.AddDays(2), new[] { (a, "غياب بدون عذر", 1m, "") });
         await Api.SaveRecordsBatchAsync(day.AddDays(1), "late", new[] { (a, "تأخر صباحي", 0.5m, "بعذر — مدة التأخير: ١٥ دقيقة") });
         await Api.SaveRecordsBatchAsync(day.AddDays(30), "late", new[] { (a, "تأخر صباحي", 0.5m, "مدة التأخير: 5 دقيقة") });
 
