@@ -391,8 +391,8 @@ public static class MessagingRoutes
         if (Str("frequency") is { } f) s.Frequency = f is "weekly" or "dates" ? f : "daily";
         if (Str("timeOfDay") is { } t)
         {
-            if (!TimeSpan.TryParseExact(t, @"hh\:mm", CultureInfo.InvariantCulture, out _)) return "timeOfDay must be HH:mm";
-            s.TimeOfDay = t;
+            if (!TimeSpan.TryParseExact(t, new[] { @"hh\:mm", @"h\:mm" }, CultureInfo.InvariantCulture, out var time) || time.TotalHours >= 24) return "timeOfDay must be HH:mm";
+            s.TimeOfDay = time.ToString(@"hh\:mm");
         }
         if (b.TryGetProperty("active", out var a) && a.ValueKind is JsonValueKind.True or JsonValueKind.False) s.Active = a.GetBoolean();
         if (Has("weekdays")) s.Weekdays = Str("weekdays");

@@ -13,7 +13,11 @@ public static class ReportRoutes
     public static void Map(WebApplication app, Store db)
     {
         // ---- report PDFs ----
-        app.MapPost("/api/reports/flexible", (FlexReq r) => { lock (db.Gate) return Pdf(Flexible(db, r)); });
+        app.MapPost("/api/reports/flexible", (FlexReq r) =>
+        {
+            if (r.Columns == null || !r.Columns.Any(c => !string.IsNullOrWhiteSpace(c.Key))) return Error("اختر عموداً واحداً على الأقل");
+            lock (db.Gate) return Pdf(ReportPdf.Table(Flexible(db, r), Letterhead(db)));
+        });
         app.MapPost("/api/reports/parent-form", (ParentFormReq r) =>
         {
             var items = r.Items ?? r.Recipients;
@@ -107,7 +111,6 @@ public static class ReportRoutes
     public static TableReport Flexible(Store db, FlexReq r)
     {
         var cols = (r.Columns ?? new()).Where(c => !string.IsNullOrWhiteSpace(c.Key)).ToList();
-        if (cols.Count == 0) cols = new() { new FlexCol { Key = "serial" }, new FlexCol { Key = "name" } };
         bool teachers = r.Target == "teachers";
         var q = Loose(r.Q);
         var status = string.IsNullOrWhiteSpace(r.Status) ? null : r.Status.Trim();
@@ -173,8 +176,6 @@ public static class ReportRoutes
         return new TableReport(string.IsNullOrWhiteSpace(r.Title) ? "كشف مرن" : r.Title.Trim(), sub, headers, rows, totals,
             r.Landscape, r.Shade, r.Bordered, (float)Math.Clamp(r.FontSize <= 0 ? 9.5 : r.FontSize, 6, 20));
     }
-
-    static IResult Pdf(TableReport t) => Pdf(ReportPdf.Table(t, Array.Empty<string>()));
 
     // ---- short links and file links -------------------------------------------------------------
 

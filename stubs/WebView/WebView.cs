@@ -21,7 +21,9 @@ namespace AvaloniaWebView
             set { _url = value; _text.Text = value?.ToString(); }
         }
 
+#pragma warning disable CS0067 // never raised: no page loads
         public event EventHandler<WebViewCore.Events.WebViewUrlLoadingEventArg>? NavigationStarting;
+#pragma warning restore CS0067
     }
 
     public static class AvaloniaWebViewBuilder

@@ -53,7 +53,7 @@ public class CoreTests : IDisposable
             .GroupBy(l => Math.Round(l.StartBaseLine.Y)).OrderByDescending(g => g.Key)
             .Select(g => string.Concat(g.OrderByDescending(l => l.StartBaseLine.X).Select(l => l.Value)))));
         foreach (var cell in Rows.SelectMany(r => r).Concat(Headers).Append("كشف الطلاب"))
-            Assert.Contains(cell.Replace(" ", ""), text);
+            Assert.Contains(cell, text);
     }
 
     [Fact]
