@@ -37,6 +37,49 @@ public class AccountTests
         lock (TestServer.Store.Gate) Assert.Equal(TestServer.Store.SchoolName, Api.SchoolName);
     }
 
+    [AvaloniaFact]
+    public async Task LoginWindow_stays_on_an_empty_field_or_a_wrong_password()
+    {
+        await TestServer.StartAsync();
+        var lw = new LoginWindow();
+        lw.Show();
+        var error = Named<TextBlock>(lw, "Error");
+        var signIn = Named<Button>(lw, "SignIn");
+
+        Click(signIn);
+        Assert.True(error.IsVisible);
+
+        Named<TextBox>(lw, "User").Text = TestServer.User;
+        Named<TextBox>(lw, "Password").Text = "wrong-password";
+        error.IsVisible = false;
+        Click(signIn);
+        await Until(() => error.IsVisible);
+        Assert.Null(lw.Main);
+        Assert.True(lw.IsVisible);
+        lw.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task LoginWindow_signs_in_picks_a_stage_and_opens_the_main_window()
+    {
+        await TestServer.StartAsync();
+        Api.Logout();
+        var lw = new LoginWindow();
+        lw.Show();
+        Named<TextBox>(lw, "User").Text = TestServer.User;
+        Named<TextBox>(lw, "Password").Text = TestServer.Password;
+        Click(Named<Button>(lw, "SignIn"));
+        var stages = Named<StackPanel>(lw, "StageList");
+        await Until(() => stages.Children.Count > 0 || lw.Main != null);
+        var pick = await Api.GetStagesAsync();
+        if (lw.Main == null) Click((Button)stages.Children[0]);
+        Assert.NotNull(lw.Main);
+        Assert.True(lw.Main!.IsVisible);
+        Assert.False(lw.IsVisible);
+        Assert.Contains(pick, s => s.Id == Api.CurrentStageId);
+        lw.Main.Close();
+    }
+
     [Fact]
     public async Task ChangePassword_refuses_a_wrong_current_or_short_new_password()
     {
@@ -182,18 +225,26 @@ public class AccountTests
         Api.SetCurrentStage(null);
         var before = (await Api.GetDashboardAsync())!;
         var store = TestServer.Store;
+        int id;
         lock (store.Gate)
         {
-            int id = store.NextId();
+            id = store.NextId();
             store.Students.Add(new() { Id = id, Name = "طالب لوحة المعلومات" });
             store.Attendance.Add(new() { Id = store.NextId(), StudentId = id, Status = "absent", Date = DateTime.Today });
         }
-        var after = (await Api.GetDashboardAsync())!;
-        Assert.Equal(before.TotalStudents + 1, after.TotalStudents);
-        Assert.Equal(before.AbsentToday + 1, after.AbsentToday);
-        Assert.Equal(after.TotalStudents - after.AbsentToday, after.PresentToday);
-        Assert.Equal("absent", after.Activity[0].Kind);
-        Assert.Contains("طالب لوحة المعلومات", after.Activity[0].Text);
+        try
+        {
+            var after = (await Api.GetDashboardAsync())!;
+            Assert.Equal(before.TotalStudents + 1, after.TotalStudents);
+            Assert.Equal(before.AbsentToday + 1, after.AbsentToday);
+            Assert.Equal(after.TotalStudents - after.AbsentToday, after.PresentToday);
+            Assert.Equal("absent", after.Activity[0].Kind);
+            Assert.Contains("طالب لوحة المعلومات", after.Activity[0].Text);
+        }
+        finally
+        {
+            lock (store.Gate) { store.Students.RemoveAll(s => s.Id == id); store.Attendance.RemoveAll(r => r.StudentId == id); }
+        }
     }
 
     [Fact]
@@ -210,5 +261,26 @@ public class AccountTests
             Assert.False((await Api.ChangePasswordAsync("a", "bbbbbbbb")).IsSuccessStatusCode);
         }
         finally { await TestServer.EnsureAsync(); }
+    }
+
+    [Fact]
+    public async Task With_no_server_the_apitest_command_says_so_and_ends_normally()
+    {
+        var l = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        var psi = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        psi.ArgumentList.Add(typeof(ApiClient).Assembly.Location);
+        psi.ArgumentList.Add("--apitest");
+        psi.Environment["MIDALIX_API"] = "http://127.0.0.1:" + port;
+        psi.Environment["MIDALIX_USER"] = TestServer.User;
+        psi.Environment["MIDALIX_PASSWORD"] = TestServer.Password;
+        using var p = System.Diagnostics.Process.Start(psi)!;
+        var output = await p.StandardOutput.ReadToEndAsync(TestContext.Current.CancellationToken);
+        await p.WaitForExitAsync(TestContext.Current.CancellationToken);
+        Assert.Equal(0, p.ExitCode);
+        Assert.Contains("login: False", output);
+        Assert.Contains("API not reachable", output);
     }
 }

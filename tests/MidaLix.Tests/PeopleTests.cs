@@ -137,4 +137,44 @@ public class PeopleTests
         Assert.Equal(("خالد سعد", "0544332211", "الأول", null), (k.Name, k.Mobile, k.ClassCode, k.Section));
         File.Delete(xlsx); File.Delete(csv);
     }
+
+    [AvaloniaFact]
+    public async Task StudentsListSearchesFiltersAndSelectsShownRows()
+    {
+        var stage = await NewStageAsync("مرحلة القائمة");
+        await Api.ImportStudentRowsAsync(new()
+        {
+            new() { Name = "عبدالله ناصر", NationalId = "1111111111", ClassName = "الأول", Section = "1" },
+            new() { Name = "عمر خالد", NationalId = "1222222222", ClassName = "الأول", Section = "2" },
+            new() { Name = "يوسف علي", NationalId = "1333333333", ClassName = "الثاني", Section = "1" },
+            new() { Name = "مؤرشف سالم", ClassName = "الثاني" },
+        });
+        var archivedId = (await Api.GetStudentsAsync("مؤرشف", false, null, stage)).Single().Id;
+        await Api.ArchiveStudentAsync(archivedId);
+
+        var view = new StudentsView();
+        var win = new Window { Content = view, Width = 1200, Height = 800 };
+        win.Show();
+        for (int i = 0; i < 100 && view.VisibleRows.Count < 3; i++) { await Task.Delay(50); Dispatcher.UIThread.RunJobs(); }
+        Assert.Equal(3, view.VisibleRows.Count);                        // the archived one is hidden
+        T Find<T>(string name) where T : Control => view.GetLogicalDescendants().OfType<T>().First(c => c.Name == name);
+        Find<CheckBox>("ShowArchived").IsChecked = true;
+        Assert.Equal(4, view.VisibleRows.Count);
+        Find<CheckBox>("ShowArchived").IsChecked = false;
+
+        var search = Find<TextBox>("Search");
+        search.Text = "عمر";
+        Assert.Equal(new[] { "عمر خالد" }, view.VisibleRows.Select(s => s.Name));
+        search.Text = "١٣٣٣";                                            // Arabic digits match the national id
+        Assert.Equal(new[] { "يوسف علي" }, view.VisibleRows.Select(s => s.Name));
+        search.Text = "";
+
+        view.SetFilterValue(0, 1);                                       // "كل الصفوف", then الأول, الثاني
+        Assert.Equal(new[] { "عبدالله ناصر", "عمر خالد" }, view.VisibleRows.Select(s => s.Name).OrderBy(n => n));
+        Find<CheckBox>("SelectAll").IsChecked = true;
+        Assert.True(Find<Border>("SelectionBar").IsVisible);
+        view.SetFilterValue(0, 0);
+        Assert.Equal(new[] { "عبدالله ناصر", "عمر خالد" }, view.VisibleRows.Where(s => s.Selected).Select(s => s.Name).OrderBy(n => n));
+        win.Close();
+    }
 }
