@@ -337,7 +337,6 @@ class Program
                 "تُرسل عبر واتساب (لا تُحسب من رصيد الرسائل القصيرة)");
         else if (navKey == "behaviordlg") window = new MidaLix.Views.AddBehaviorDialog(new System.Collections.Generic.List<(int, string, string)> { (1, "أحمد محمد العتيبي", "0551234567"), (2, "خالد علي الزهراني", "0567654321") });
         else if (navKey == "behaviorwin") window = new MidaLix.Views.BehaviorLogWindow();
-        else if (navKey == "mostwin") window = new MidaLix.Views.MostReportWindow();
         else if (navKey == "absencewin") window = new MidaLix.Views.AttendanceLogWindow("absent");
         else if (navKey == "latewin") window = new MidaLix.Views.AttendanceLogWindow("late");
         else if (navKey == "noteslogwin") window = new MidaLix.Views.AttendanceLogWindow("note");

@@ -1,9 +1,10 @@
+extern alias server;
 using System.Net;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
-using MidaLix.Server;
+using server::MidaLix.Server;
 using MidaLix.Services;
 using MidaLix.Views;
 using Xunit;

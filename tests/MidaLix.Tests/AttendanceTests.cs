@@ -41,6 +41,9 @@ public class AttendanceTests
         Assert.True(done());
     }
 
+    private static Button ButtonWithText(Control root, string text) => root.GetLogicalDescendants().OfType<Button>()
+        .First(b => b.Content as string == text || (b.Content as Control)?.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == text) == true);
+
     [Fact]
     public async Task AbsencesAreStoredAsSentAndListedByStageAndDay()
     {
@@ -174,6 +177,27 @@ public class AttendanceTests
         var slip = await Api.PrintNoteSlipAsync("thermal", "إذن", "خروج مبكر", "1447/05/12", new[] { ("هاني وليد", (string?)null, (string?)null) });
         Assert.Contains("1447/05/12", PdfText(slip!));
         Assert.NotNull(await Api.PrintNoteSlipAsync("a4", "ملاحظة", "متابعة", "1447/05/12", new[] { ("هاني وليد", (string?)null, (string?)null) }));
+    }
+
+    [AvaloniaFact]
+    public async Task BehaviourFromTheDialogShowsInTheBehaviourLog()
+    {
+        var (_, ids) = await StageWithStudentsAsync("مرحلة نافذة السلوك", "رائد منصور", "منصور رائد");
+        var owner = new Window();
+        owner.Show();
+        var dlg = new AddBehaviorDialog(new List<(int, string, string)> { (ids[0], "رائد منصور", "0500000001"), (ids[1], "منصور رائد", "") });
+        var closed = dlg.ShowDialog<bool>(owner);
+        await Until(() => dlg.GetLogicalDescendants().OfType<ComboBox>().ElementAt(1).ItemCount > 0);   // the catalogue's problems
+        ButtonWithText(dlg, "اضافة").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => dlg.OwnedWindows.OfType<AddBehaviorConfirmDialog>().Any());
+        dlg.OwnedWindows.OfType<AddBehaviorConfirmDialog>().Single().Close(false);
+        Assert.True(await closed);
+
+        var log = new BehaviorLogView();
+        owner.Content = log;
+        await Until(() => log.GetLogicalDescendants().OfType<TextBlock>().Count(t => t.Text is "رائد منصور" or "منصور رائد") == 2);
+        Assert.Contains(log.GetLogicalDescendants().OfType<TextBlock>(), t => t.Text?.StartsWith("عدد السجلات: " + Ar.Num(2)) == true);
+        owner.Close();
     }
 
     [AvaloniaFact]

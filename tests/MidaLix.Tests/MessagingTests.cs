@@ -1,3 +1,4 @@
+extern alias server;
 using System.Net;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -5,7 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using ClosedXML.Excel;
-using MidaLix.Server;
+using server::MidaLix.Server;
 using MidaLix.Services;
 using MidaLix.Views;
 using UglyToad.PdfPig;
@@ -127,12 +128,12 @@ public class MessagingTests
     public async Task ResultPagesAreMatchedByNationalIdAndSentAsTheirOwnFiles()
     {
         await TestServer.EnsureAsync();
-        var a = AddStudent("فهد الشمري", "0551110010", "1012345678");
-        var b = AddStudent("ماجد الدوسري", "0551110011", "٢٠٩٨٧٦٥٤٣٢");
-        AddStudent("ليس في الملف", "0551110012", "1111111111");
+        var a = AddStudent("فهد الشمري", "0551110010", "1473829106");
+        var b = AddStudent("ماجد الدوسري", "0551110011", "٢٥٦١٩٣٠٤٧٨");
+        AddStudent("ليس في الملف", "0551110012", "1357924680");
         var builder = new PdfDocumentBuilder();
         var font = builder.AddStandard14Font(Standard14Font.Helvetica);
-        foreach (var text in new[] { "Student ID: 1012345678 grade A", "No identity on this page", "ID 2098765432 / phone 0551110011", "Again 1012345678" })
+        foreach (var text in new[] { "Student ID: 1473829106 grade A", "No identity on this page", "ID 2561930478 / phone 0551110011", "Again 1473829106" })
             builder.AddPage(PageSize.A4).AddText(text, 12, new PdfPoint(50, 700), font);
         var path = Path.Combine(Path.GetTempPath(), "d-results.pdf");
         File.WriteAllBytes(path, builder.Build());
@@ -150,7 +151,7 @@ public class MessagingTests
         Assert.EndsWith("\nإدارة المدرسة", body);
         using var page = PdfDocument.Open(await Http.GetByteArrayAsync(body.Split(' ', '\n')[2]));
         Assert.Equal(1, page.NumberOfPages);
-        Assert.Contains("2098765432", page.GetPage(1).Text);
+        Assert.Contains("2561930478", page.GetPage(1).Text);
 
         Assert.True(await Api.SendResultsAsync("no-such-upload", "sms", null, "{url}", null, new[] { (a, 1, (string?)null) }) <= 0);
         Assert.Null(await Api.ParseResultsFileAsync(Path.Combine(Path.GetTempPath(), "d-send.csv")));
@@ -308,6 +309,7 @@ public class MessagingTests
     public async Task WhatsAppLinksThroughTheDevicePageAndGatesSends()
     {
         await TestServer.EnsureAsync();
+        await Api.UnlinkWhatsAppAsync();
         var view = new WhatsAppLinkView();
         var win = new Window { Content = view };
         win.Show();

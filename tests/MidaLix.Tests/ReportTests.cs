@@ -1,6 +1,7 @@
+extern alias server;
 using System.Net;
 using System.Text;
-using MidaLix.Server;
+using server::MidaLix.Server;
 using MidaLix.Services;
 using UglyToad.PdfPig;
 using Xunit;

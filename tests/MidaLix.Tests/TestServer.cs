@@ -1,3 +1,4 @@
+extern alias server;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
@@ -5,7 +6,7 @@ using Avalonia;
 using Avalonia.Headless;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
-using MidaLix.Server;
+using server::MidaLix.Server;
 using MidaLix.Services;
 using Xunit;
 
