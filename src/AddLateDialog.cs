@@ -164,35 +164,8 @@ namespace MidaLix.Views
         /// </summary>
         private DateTime SelectedDate() => _date.ValueOrToday;
 
-        /// <summary>
-        /// Hands the selected students to the main window's send screen, one recipient each with
-        /// the date tokens filled in (as AddNoteDialog does); without a MainWindow nothing is sent.
-        /// </summary>
-        private void SendToParents()
-        {
-            if (_students.Count == 0) return;
-            var d = SelectedDate();
-            string hijri = Ui.HijriDate(d);
-            string day = Ui.DayName(d);
-            var recipients = _students.Select(s => new ComposeRecipient
-            {
-                Name = s.name,
-                Mobile = s.mobile,
-                Tokens = new Dictionary<string, string>
-                {
-                    ["{FullName}"] = s.name,
-                    ["{First}"] = Ui.FirstName(s.name),
-                    ["{SchoolName}"] = ApiClient.Instance.SchoolName,
-                    ["{date}"] = hijri,
-                    ["{dayname}"] = day
-                }
-            }).ToList();
-            if ((Owner as MainWindow ?? (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow) is MainWindow w)
-            {
-                w.NavigateToSend(recipients, "student");
-                Close(true);
-            }
-        }
+        /// <summary>Hands the selected students to the main window's send screen (FormDialog.SendToParents).</summary>
+        private void SendToParents() => SendToParents(_students.Select(s => (s.name, (string?)s.mobile)), SelectedDate());
 
         private async Task AddLate()
         {

@@ -186,39 +186,8 @@ public class AddNoteDialog : FormDialog
         catch { await Info("تم الحفظ", "تم حفظ ملف الطباعة في:\n" + file); }
     }
 
-    /// <summary>
-    /// Builds one recipient per student with placeholder values filled in, then hands them to the
-    /// main window's send screen. If the top level is not a MainWindow, nothing is sent and the
-    /// dialog stays open.
-    /// </summary>
-    private void SendToParents()
-    {
-        if (_students.Count == 0) return;
-        var d = SelectedDate();
-        // Date and day name are computed once so every recipient gets the same values.
-        string hijri = Ui.HijriDate(d);
-        string day = Ui.DayName(d);
-        var recipients = _students.Select(s => new ComposeRecipient
-        {
-            Name = s.Name,
-            Mobile = s.Mobile,
-            Tokens = new Dictionary<string, string>
-            {
-                ["{FullName}"] = s.Name,
-                ["{First}"] = Ui.FirstName(s.Name),
-                ["{SchoolName}"] = ApiClient.Instance.SchoolName,
-                ["{date}"] = hijri,
-                ["{dayname}"] = day
-            }
-        }).ToList();
-        if ((Owner as MainWindow ?? (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow) is MainWindow w)
-        {
-            // Close(true) comes after navigation so the send screen already holds the recipients
-            // when this dialog goes away.
-            w.NavigateToSend(recipients, "student");
-            Close(true);
-        }
-    }
+    /// <summary>Hands the selected students to the main window's send screen (FormDialog.SendToParents).</summary>
+    private void SendToParents() => SendToParents(_students.Select(s => (s.Name, (string?)s.Mobile)), SelectedDate());
 
     private System.Threading.Tasks.Task Info(string t, string m)
     {

@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Media;
+using MidaLix.Services;
 
 namespace MidaLix.Views;
 
@@ -84,5 +85,39 @@ public abstract class FormDialog : Window, IDialogVeil
         // The flag keeps the injector's result, so a failed injection is tried again on the next
         // Opened.
         _fbInjected = FeedbackButton.InjectHeaderIcon(this, Title ?? "—");
+    }
+
+    /// <summary>
+    /// Builds one recipient per student with placeholder values filled in, then hands them to the
+    /// main window's send screen. Without a MainWindow (the owner or the app's main window),
+    /// nothing is sent and the dialog stays open.
+    /// </summary>
+    protected void SendToParents(IEnumerable<(string Name, string? Mobile)> students, DateTime d)
+    {
+        var list = students.ToList();
+        if (list.Count == 0) return;
+        // Date and day name are computed once so every recipient gets the same values.
+        string hijri = Ui.HijriDate(d);
+        string day = Ui.DayName(d);
+        var recipients = list.Select(s => new ComposeRecipient
+        {
+            Name = s.Name,
+            Mobile = s.Mobile,
+            Tokens = new Dictionary<string, string>
+            {
+                ["{FullName}"] = s.Name,
+                ["{First}"] = Ui.FirstName(s.Name),
+                ["{SchoolName}"] = ApiClient.Instance.SchoolName,
+                ["{date}"] = hijri,
+                ["{dayname}"] = day
+            }
+        }).ToList();
+        if ((Owner as MainWindow ?? (Avalonia.Application.Current?.ApplicationLifetime as Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime)?.MainWindow) is MainWindow w)
+        {
+            // Close(true) comes after navigation so the send screen already holds the recipients
+            // when this dialog goes away.
+            w.NavigateToSend(recipients, "student");
+            Close(true);
+        }
     }
 }
