@@ -155,9 +155,10 @@ public class PeopleTests
         var view = new StudentsView();
         var win = new Window { Content = view, Width = 1200, Height = 800 };
         win.Show();
-        for (int i = 0; i < 100 && view.VisibleRows.Count < 3; i++) { await Task.Delay(50); Dispatcher.UIThread.RunJobs(); }
-        Assert.Equal(3, view.VisibleRows.Count);                        // the archived one is hidden
         T Find<T>(string name) where T : Control => view.GetLogicalDescendants().OfType<T>().First(c => c.Name == name);
+        // the rows and the class filter's items (الأول, الثاني after "all") load separately
+        for (int i = 0; i < 100 && (view.VisibleRows.Count < 3 || Find<ComboBox>("Filter0").ItemCount < 3); i++) { await Task.Delay(50); Dispatcher.UIThread.RunJobs(); }
+        Assert.Equal(3, view.VisibleRows.Count);                        // the archived one is hidden
         Find<CheckBox>("ShowArchived").IsChecked = true;
         Assert.Equal(4, view.VisibleRows.Count);
         Find<CheckBox>("ShowArchived").IsChecked = false;
