@@ -14,10 +14,6 @@ public partial class ApiClient
 
     private static string AttDayQ(DateTime? d) => d is DateTime v ? v.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : "";
 
-    /// <summary>"a=1&amp;b=2" from the pairs whose value is set.</summary>
-    private static string AttQuery(params (string Key, object? Value)[] pairs) =>
-        string.Join("&", pairs.Where(p => p.Value != null && (p.Value is not string s || s.Length > 0)).Select(p => $"{p.Key}={Q(p.Value)}"));
-
     // ---- violations ----
 
     public Task<List<ViolationDto>> GetViolationsAsync(string? kind = null) =>
@@ -49,7 +45,7 @@ public partial class ApiClient
         SaveRecordsBatchAsync(DateTime.Today, status, new[] { (studentId, type!, degree, notes!) });
 
     public Task<List<AttendanceRecordDto>> GetAttendanceRecordsAsync(string status, int? stageId = null, DateTime? from = null, DateTime? to = null) =>
-        GetListAsync<AttendanceRecordDto>("api/attendance?" + AttQuery(("status", status), ("stageId", stageId), ("from", AttDayQ(from)), ("to", AttDayQ(to))));
+        GetListAsync<AttendanceRecordDto>("api/attendance" + QueryOf(("status", status), ("stageId", stageId), ("from", AttDayQ(from)), ("to", AttDayQ(to))));
 
     /// <summary>The latest records of a status, newest first.</summary>
     public Task<List<AttendanceRecordDto>> GetAttendanceLogAsync(string status) =>
@@ -82,7 +78,7 @@ public partial class ApiClient
     public Task<List<BehaviorArticleDto>> GetBehaviorCatalogAsync() => GetListAsync<BehaviorArticleDto>("api/behavior/catalog");
 
     public Task<List<BehaviorRecordDto>> GetBehaviorRecordsAsync(int? stageId = null, DateTime? from = null, DateTime? to = null) =>
-        GetListAsync<BehaviorRecordDto>("api/behavior?" + AttQuery(("stageId", stageId), ("from", AttDayQ(from)), ("to", AttDayQ(to))));
+        GetListAsync<BehaviorRecordDto>("api/behavior" + QueryOf(("stageId", stageId), ("from", AttDayQ(from)), ("to", AttDayQ(to))));
 
     public Task<HttpResponseMessage> UpdateBehaviorAsync(int id, string behaviorType, string details, int degree, decimal deduction, string? schoolRole, string? notes, DateTime date) =>
         PutAsync($"api/behavior/{id}", new BehaviorRecordDto
@@ -114,7 +110,7 @@ public partial class ApiClient
 
     /// <summary>Students ranked by count of absences / lateness / violations (metric absence | late | behavior).</summary>
     public Task<List<MostRowDto>> GetMostAsync(string metric, string? type, int? stageId, int? classId, int? sectionId, int? groupId, string? q, DateTime? from, DateTime? to) =>
-        GetListAsync<MostRowDto>("api/reports/most?" + AttQuery(("metric", metric), ("type", type), ("stageId", stageId), ("classId", classId),
+        GetListAsync<MostRowDto>("api/reports/most" + QueryOf(("metric", metric), ("type", type), ("stageId", stageId), ("classId", classId),
             ("sectionId", sectionId), ("groupId", groupId), ("q", q), ("from", AttDayQ(from)), ("to", AttDayQ(to))));
 
     /// <summary>The classification values of a metric, as the "most" report's type filter compares them.</summary>

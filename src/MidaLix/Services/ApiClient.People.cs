@@ -9,13 +9,6 @@ namespace MidaLix.Services;
 // People: students, import, classes, sections, stages, teachers, groups and their members, sub-users.
 public partial class ApiClient
 {
-    /// <summary>"?a=1&amp;b=2" of the parameters that have a value ("" when none).</summary>
-    private static string QueryOf(params (string Name, object? Value)[] ps)
-    {
-        var set = ps.Where(p => p.Value != null).Select(p => p.Name + "=" + Q(p.Value is bool b ? (b ? "true" : "false") : p.Value)).ToList();
-        return set.Count == 0 ? "" : "?" + string.Join("&", set);
-    }
-
     // ---- students ------------------------------------------------------------------------------
 
     /// <summary>archived=false lists every student (each with its Archived flag); true lists the archived only.</summary>

@@ -178,5 +178,12 @@ public partial class ApiClient
         catch { return null; }
     }
 
+    /// <summary>"?a=1&amp;b=2" of the parameters that have a value ("" when none).</summary>
+    private static string QueryOf(params (string Name, object? Value)[] ps)
+    {
+        var set = ps.Where(p => p.Value != null && p.Value is not "").Select(p => p.Name + "=" + Q(p.Value is bool b ? (b ? "true" : "false") : p.Value)).ToList();
+        return set.Count == 0 ? "" : "?" + string.Join("&", set);
+    }
+
     private static string Q(object? v) => Uri.EscapeDataString(Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture) ?? "");
 }
