@@ -30,11 +30,8 @@ public static class TestApp
 
     public static AppBuilder BuildAvaloniaApp()
     {
-        // MidaLix.App and Program come in through reflection while they are on the project's exclusion list.
-        var asm = typeof(ApiClient).Assembly;
-        asm.GetType("MidaLix.Program")?.GetField("Headless")?.SetValue(null, true);
-        var app = asm.GetType("MidaLix.App");
-        return AppBuilder.Configure(() => app != null ? (Application)Activator.CreateInstance(app)! : new Application())
+        MidaLix.Program.Headless = true;
+        return AppBuilder.Configure<MidaLix.App>()
             .UseSkia()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
