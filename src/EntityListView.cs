@@ -202,7 +202,7 @@ public abstract class EntityListView<T> : UserControl
     }
 
     /// <summary>The rows that pass the archive rule, every filter and the search.</summary>
-    public IReadOnlyList<T> VisibleRows => Visible().ToList();
+    internal IReadOnlyList<T> VisibleRows => Visible().ToList();
 
     private IEnumerable<T> Visible()
     {

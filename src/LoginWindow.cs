@@ -29,7 +29,7 @@ public class LoginWindow : Window
     private readonly StackPanel _form, _stageStep, _stageList;
 
     /// <summary>The main window that sign-in opened (null until then).</summary>
-    public MainWindow? Main { get; private set; }
+    internal MainWindow? Main { get; private set; }
 
     public LoginWindow()
     {
