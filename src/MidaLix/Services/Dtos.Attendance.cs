@@ -6,8 +6,8 @@ namespace MidaLix.Services;
 // Attendance: absence, lateness, notes and homework records; behaviour records and the regulation
 // catalogue; the violation kinds; the "most" report.
 
-/// <summary>An attendance-type record. Status: absent | late | note | homework.</summary>
-public class AttendanceRecordDto
+/// <summary>What every record about one student carries.</summary>
+public abstract class StudentRecordDto
 {
     public int Id { get; set; }
     public int StudentId { get; set; }
@@ -17,6 +17,11 @@ public class AttendanceRecordDto
     public string? ClassName { get; set; }
     public string? SectionName { get; set; }
     public string? Mobile { get; set; }
+}
+
+/// <summary>An attendance-type record. Status: absent | late | note | homework.</summary>
+public class AttendanceRecordDto : StudentRecordDto
+{
     public string Status { get; set; } = "";
     /// <summary>Violation name, «ملاحظة»/«إذن» for notes, null for homework.</summary>
     public string? Type { get; set; }
@@ -27,16 +32,8 @@ public class AttendanceRecordDto
 }
 
 /// <summary>A behaviour record. BehaviorType: «مخالفة» or «ايجابية».</summary>
-public class BehaviorRecordDto
+public class BehaviorRecordDto : StudentRecordDto
 {
-    public int Id { get; set; }
-    public int StudentId { get; set; }
-    public string StudentName { get; set; } = "";
-    public int? ClassId { get; set; }
-    public int? SectionId { get; set; }
-    public string? ClassName { get; set; }
-    public string? SectionName { get; set; }
-    public string? Mobile { get; set; }
     public string BehaviorType { get; set; } = "مخالفة";
     public string? Details { get; set; }
     public int Degree { get; set; }
