@@ -22,6 +22,8 @@ public static class PeopleRoutes
     private static IResult Denied() => Results.Text("لا تملك صلاحية هذا الإجراء.", statusCode: 403);
     private static IResult Bad(string msg) => Results.Text(msg, statusCode: 400);
     private static string? Clean(string? v) => string.IsNullOrWhiteSpace(v) ? null : v.Trim();
+    /// <summary>A national id or mobile as stored: cleaned, with Western digits.</summary>
+    private static string? CleanDigits(string? v) => Clean(v) is { } s ? Store.AsciiDigits(s) : null;
 
     public static void Map(WebApplication app, Store db)
     {
@@ -175,8 +177,8 @@ public static class PeopleRoutes
     private static void Apply(Store db, StudentDto s, StudentDto d)
     {
         s.Name = d.Name.Trim();
-        s.NationalId = Clean(d.NationalId); s.Nationality = Clean(d.Nationality);
-        s.Mobile = Clean(d.Mobile); s.Mobile2 = Clean(d.Mobile2);
+        s.NationalId = CleanDigits(d.NationalId); s.Nationality = Clean(d.Nationality);
+        s.Mobile = CleanDigits(d.Mobile); s.Mobile2 = CleanDigits(d.Mobile2);
         s.AcademicNo = Clean(d.AcademicNo); s.Notes = Clean(d.Notes);
         s.ClassId = db.Classes.Any(c => c.Id == d.ClassId) ? d.ClassId : null;
         s.SectionId = db.Sections.Any(c => c.Id == d.SectionId) ? d.SectionId : null;
@@ -402,7 +404,7 @@ public static class PeopleRoutes
             if (Clean(b.Name) is not { } name) return Bad("اسم المعلم مطلوب.");
             lock (db.Gate)
             {
-                var t = new TeacherDto { Id = db.NextId(), Name = name, NationalId = Clean(b.NationalId), Mobile = Clean(b.Mobile) };
+                var t = new TeacherDto { Id = db.NextId(), Name = name, NationalId = CleanDigits(b.NationalId), Mobile = CleanDigits(b.Mobile) };
                 db.Teachers.Add(t);
                 return Results.Created($"/api/teachers/{t.Id}", t);
             }
@@ -416,7 +418,7 @@ public static class PeopleRoutes
             {
                 var t = db.Teachers.FirstOrDefault(x => x.Id == id);
                 if (t == null) return Results.NotFound();
-                t.Name = name; t.NationalId = Clean(b.NationalId); t.Mobile = Clean(b.Mobile);
+                t.Name = name; t.NationalId = CleanDigits(b.NationalId); t.Mobile = CleanDigits(b.Mobile);
                 return Results.Ok(t);
             }
         });

@@ -105,6 +105,21 @@ public class PeopleTests
     }
 
     [Fact]
+    public async Task ArabicIndicDigitsAreStoredWestern()
+    {
+        await NewStageAsync("مرحلة الأرقام");
+        await Api.CreateStudentAsync(new() { Name = "طارق الأرقام", NationalId = "١٠٥٥٥٦٦٦٧٧", Mobile = "٠٥٠٤٤٤٣٣٢٢" });
+        var s = (await Api.GetStudentsAsync("1055")).Single();
+        Assert.Equal(("طارق الأرقام", "1055566677", "0504443322"), (s.Name, s.NationalId, s.Mobile));
+
+        await Api.CreateTeacherAsync("أ. الأرقام", null, "0500000000");
+        var t = (await Api.GetTeachersAsync("أ. الأرقام", false)).Single();
+        await Api.UpdateTeacherAsync(t.Id, t.Name, "٢٠٣٠٤٠٥٠٦٠", "٠٥٠٤٤٤٣٣٢٣");
+        t = (await Api.GetTeachersAsync("أ. الأرقام", false)).Single();
+        Assert.Equal(("2030405060", "0504443323"), (t.NationalId, t.Mobile));
+    }
+
+    [Fact]
     public void StudentImportReadsXlsxAndCsv()
     {
         var xlsx = Path.Combine(Path.GetTempPath(), $"people-{Guid.NewGuid():N}.xlsx");
