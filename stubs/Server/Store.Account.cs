@@ -71,15 +71,15 @@ public partial class Store
             SubscriptionEnd = (SubscriptionEnd > DateTime.UtcNow.Date ? SubscriptionEnd : DateTime.UtcNow.Date).AddDays(days);
     }
 
+    /// <summary>A record's calendar day (no time is stored) as the UTC instant of its local midnight.</summary>
+    private static DateTime DayUtc(DateTime day) => DateTime.SpecifyKind(day.Date, DateTimeKind.Local).ToUniversalTime();
+
     /// <summary>
     /// Today's counts and the latest activity, from what is stored. Students and their records are
     /// those of the stage when given; messages are the school's. Present = the active students not
     /// recorded absent today. Activity is newest first by entry order (record ids are one sequence);
     /// records entered together (same day and status, or one send) make one line. Caller holds Gate.
     /// </summary>
-    /// <summary>A record's calendar day (no time is stored) as the UTC instant of its local midnight.</summary>
-    private static DateTime DayUtc(DateTime day) => DateTime.SpecifyKind(day.Date, DateTimeKind.Local).ToUniversalTime();
-
     public DashboardDto Dashboard(int? stageId, int take = 8)
     {
         var today = DateTime.Today;
