@@ -66,6 +66,7 @@ public static class MessagingRoutes
         {
             var items = (b.Items ?? new()).Where(i => !string.IsNullOrWhiteSpace(i.Mobile))
                 .Select(i => new OutItem(i.Mobile!, i.Name, i.Body ?? "", i.StudentId, i.SourceRecordId, i.SourceRecordDate, i.SourceKind)).ToList();
+            if (b.Audience == "group") items = db.ExpandGroups(items);
             if (items.Count == 0) return Results.BadRequest(new { created = 0, error = "لا يوجد مستلمون" });
             var (created, refused) = db.Enqueue(b.Channel ?? "sms", string.IsNullOrWhiteSpace(b.Kind) ? "custom" : b.Kind, b.Audience ?? "student",
                 items, Utc(b.ScheduledAt), b.ReplyLink, b.Sender, ctx.Me().Name, BaseUrl(ctx));

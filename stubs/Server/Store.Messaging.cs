@@ -80,23 +80,8 @@ public partial class Store
         return d.Length is >= 10 and <= 15 ? d : null;
     }
 
-    private const string Gsm7 = "@£$¥èéùìòÇ\nØø\rÅåΔ_ΦΓΛΩΠΨΣΘΞÆæßÉ !\"#¤%&'()*+,-./0123456789:;<=>?¡ABCDEFGHIJKLMNOPQRSTUVWXYZÄÖÑÜ§¿abcdefghijklmnopqrstuvwxyzäöñüà";
-    private const string Gsm7Ext = "^{}\\[~]|€\f";
-
-    /// <summary>
-    /// SMS parts the gateway charges: GSM-7 text 160 characters in one part, 153 a part when split;
-    /// anything else (Arabic) is UCS-2: 70 in one part, 67 a part when split.
-    /// </summary>
-    public static int SmsParts(string? body)
-    {
-        var s = body ?? "";
-        if (s.All(c => Gsm7.Contains(c) || Gsm7Ext.Contains(c)))
-        {
-            int n = s.Sum(c => Gsm7Ext.Contains(c) ? 2 : 1);
-            return n <= 160 ? 1 : (n + 152) / 153;
-        }
-        return s.Length <= 70 ? 1 : (s.Length + 66) / 67;
-    }
+    /// <summary>SMS parts charged: one per started block of 70 characters, at least one, as the compose screen counts them.</summary>
+    public static int SmsParts(string? body) => Math.Max(1, ((body ?? "").Length + 69) / 70);
 
     public static string ArDigits(string s) => new(s.Select(c => c >= '0' && c <= '9' ? "٠١٢٣٤٥٦٧٨٩"[c - '0'] : c).ToArray());
 
@@ -318,6 +303,34 @@ public partial class Store
         }
     }
 
+    /// <summary>
+    /// The people that recipients reach, groups expanded to their members: each active student or teacher
+    /// with a valid mobile (a student's first, else the second), each mobile once.
+    /// </summary>
+    private IEnumerable<(StudentDto? Student, string Name, string Mobile)> Reach(IEnumerable<(string Type, int RefId)> recipients)
+    {
+        var seen = new HashSet<string>();
+        foreach (var (type, id) in recipients.SelectMany(r => r.Type == "group"
+                     ? GroupMembers.Where(m => m.GroupId == r.RefId).Select(m => (m.Type, m.RefId)).ToList()
+                     : new List<(string, int)> { r }))
+        {
+            var st = type == "student" ? Students.FirstOrDefault(x => x.Id == id && !x.Archived) : null;
+            var te = type == "teacher" ? Teachers.FirstOrDefault(x => x.Id == id && !x.Archived) : null;
+            var name = st?.Name ?? te?.Name;
+            var mobile = st != null ? (string.IsNullOrWhiteSpace(st.Mobile) ? st.Mobile2 : st.Mobile) : te?.Mobile;
+            if (name != null && NormalizeMobile(mobile) is { } m && seen.Add(m)) yield return (st, name, m);
+        }
+    }
+
+    /// <summary>Items of audience "group" name a group: each becomes one item per member, with the same body.</summary>
+    public List<OutItem> ExpandGroups(IEnumerable<OutItem> items)
+    {
+        lock (Gate)
+            return items.SelectMany(it => Groups.FirstOrDefault(g => g.Name == it.Name) is { } g
+                ? Reach(new[] { ("group", g.Id) }).Select(p => new OutItem(p.Mobile, p.Name, it.Body, p.Student?.Id)).ToList()
+                : new List<OutItem> { it }).ToList();
+    }
+
     // ---- schedules --------------------------------------------------------------------------------
 
     private static bool DueOn(ScheduleDto s, DateTime day) => s.Frequency switch
@@ -366,19 +379,8 @@ public partial class Store
             string audience = "student";
             if (s.Kind == "custom")
             {
-                var seen = new HashSet<string>();
-                foreach (var r in s.Recipients)
-                    foreach (var (type, id) in r.Type == "group"
-                                 ? GroupMembers.Where(m => m.GroupId == r.RefId).Select(m => (m.Type, m.RefId)).ToList()
-                                 : new List<(string, int)> { (r.Type, r.RefId) })
-                    {
-                        var st = type == "student" ? Students.FirstOrDefault(x => x.Id == id && !x.Archived) : null;
-                        var te = type == "teacher" ? Teachers.FirstOrDefault(x => x.Id == id && !x.Archived) : null;
-                        var name = st?.Name ?? te?.Name;
-                        var mobile = st != null ? (string.IsNullOrWhiteSpace(st.Mobile) ? st.Mobile2 : st.Mobile) : te?.Mobile;
-                        if (name == null || NormalizeMobile(mobile) is not { } m || !seen.Add(m)) continue;
-                        items.Add(new OutItem(m, name, Resolve(s.Body, PersonTokens(name, st, day)), st?.Id));
-                    }
+                foreach (var (st, name, mobile) in Reach(s.Recipients.Select(r => (r.Type, r.RefId))))
+                    items.Add(new OutItem(mobile, name, Resolve(s.Body, PersonTokens(name, st, day)), st?.Id));
                 var types = s.Recipients.Select(r => r.Type).Distinct().ToList();
                 audience = types.Count == 1 ? types[0] : "student";
             }

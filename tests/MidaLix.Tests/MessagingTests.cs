@@ -85,17 +85,43 @@ public class MessagingTests
         lock (Db.Gate) { Db.DefaultSms!.Dto.Balance = after; Db.SyncSmsBalance(); }
     }
 
-    [Theory]
-    [InlineData('ب', 0, 1)]
-    [InlineData('ب', 70, 1)]
-    [InlineData('ب', 71, 2)]
-    [InlineData('ب', 134, 2)]
-    [InlineData('ب', 135, 3)]
-    [InlineData('a', 160, 1)]
-    [InlineData('a', 161, 2)]
-    [InlineData('a', 306, 2)]
-    [InlineData('a', 307, 3)]
-    public void SmsPartsFollowTheEncoding(char c, int length, int parts) => Assert.Equal(parts, Store.SmsParts(new string(c, length)));
+    [Fact]
+    public async Task StoredAndSpentPartsAreTheComposeScreensCount()
+    {
+        await TestServer.EnsureAsync();
+        var before = (await Api.GetSmsActiveAsync())!.Balance;
+        // MessagesView.Segments: one part per started block of 70 letters — 1, 2, 2 and 3 parts here.
+        Assert.Equal(4, await Api.EnqueueOutboundAsync("sms", "custom", Rows(("0551110030", "قصيرة"), ("0551110031", new string('ب', 71)),
+            ("0551110033", new string('ب', 139)), ("0551110032", new string('ب', 141))), null, false, null, "student"));
+        Settle();
+        foreach (var (mobile, parts) in new[] { ("966551110030", 1), ("966551110031", 2), ("966551110033", 2), ("966551110032", 3) })
+            Assert.Equal(("sent", parts), ((await Find(Api.GetOutboundAsync(), o => o.Recipient == mobile)).Status, (await Find(Api.GetOutboundAsync(), o => o.Recipient == mobile)).Parts));
+        Assert.Equal(before - 8, (await Api.GetSmsActiveAsync())!.Balance);
+    }
+
+    [Fact]
+    public async Task GroupSendReachesEachMemberOnce()
+    {
+        await TestServer.EnsureAsync();
+        var s1 = AddStudent("هشام الحربي", "0551110040");
+        var s2 = AddStudent("زياد المطيري", "0551110041");
+        await Api.CreateTeacherAsync("أ. خالد", null, "0551110042");
+        var t = (await Api.GetTeachersAsync("أ. خالد", false)).Single().Id;
+        await Api.CreateGroupAsync("فريق الإذاعة");
+        var g = (await Api.GetGroupsAsync()).Single(x => x.Name == "فريق الإذاعة").Id;
+        await Api.AddGroupMembersAsync(g, "student", new[] { s1, s2 });
+        await Api.AddGroupMembersAsync(g, "teacher", new[] { t });
+
+        // GroupsView hands the compose screen the group's name with the mobile "—".
+        Assert.Equal(3, await Api.EnqueueOutboundAsync("sms", "custom", new List<(string, string?, string, int?, int?, DateTime?, string?)>
+            { ("—", "فريق الإذاعة", "اجتماع الفريق غداً", null, null, null, null) }, null, false, null, "group"));
+        Settle();
+        foreach (var mobile in new[] { "966551110040", "966551110041", "966551110042" })
+        {
+            var m = await Find(Api.GetOutboundAsync(), o => o.Recipient == mobile);
+            Assert.Equal(("sent", "اجتماع الفريق غداً", "group"), (m.Status, m.Body, m.Audience));
+        }
+    }
 
     [Fact]
     public async Task FileRowsFromCsvAndXlsxAreQueuedToNormalisedNumbers()
