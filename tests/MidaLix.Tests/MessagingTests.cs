@@ -95,7 +95,10 @@ public class MessagingTests
             ("0551110033", new string('ب', 139)), ("0551110032", new string('ب', 141))), null, false, null, "student"));
         Settle();
         foreach (var (mobile, parts) in new[] { ("966551110030", 1), ("966551110031", 2), ("966551110033", 2), ("966551110032", 3) })
-            Assert.Equal(("sent", parts), ((await Find(Api.GetOutboundAsync(), o => o.Recipient == mobile)).Status, (await Find(Api.GetOutboundAsync(), o => o.Recipient == mobile)).Parts));
+        {
+            var m = await Find(Api.GetOutboundAsync(), o => o.Recipient == mobile);
+            Assert.Equal(("sent", parts), (m.Status, m.Parts));
+        }
         Assert.Equal(before - 8, (await Api.GetSmsActiveAsync())!.Balance);
     }
 
