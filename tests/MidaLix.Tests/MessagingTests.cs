@@ -66,7 +66,7 @@ public class MessagingTests
         var before = (await Api.GetSmsActiveAsync())!.Balance;
         var body = new string('ب', 71);
         var n = await Api.EnqueueOutboundAsync("sms", "custom", new List<(string, string?, string, int?, int?, DateTime?, string?)>
-            { ("0551110001", "ولي أمر سالم", body, s, 77, DateTime.Today, "absent") }, null, false, null, "student");
+            { ("0551110001", "ولي أمر سالم", body, s, Db.NextId(), DateTime.Today, "absent") }, null, false, null, "student");
         Assert.Equal(1, n);
         Assert.Equal("wait", (await Find(Api.GetOutboundAsync(), o => o.Recipient == "966551110001")).Status);
         Settle();
@@ -281,8 +281,9 @@ public class MessagingTests
     {
         await TestServer.EnsureAsync();
         var s = AddStudent("يوسف الحربي", "0551110050");
+        var rec = Db.NextId();
         await Api.EnqueueOutboundAsync("sms", "custom", new List<(string, string?, string, int?, int?, DateTime?, string?)>
-            { ("0551110050", null, "غاب يوسف اليوم", s, 91, DateTime.Today, "absent") }, null, true, null, "student");
+            { ("0551110050", null, "غاب يوسف اليوم", s, rec, DateTime.Today, "absent") }, null, true, null, "student");
         var msg = await Find(Api.GetOutboundAsync(), o => o.Recipient == "966551110050");
         var link = msg.Body!.Split('\n')[^1];
         Assert.StartsWith(TestServer.Url + "/r/", link);
@@ -295,7 +296,7 @@ public class MessagingTests
 
         var r = (await Api.GetRepliesAsync()).First();
         Assert.Equal(("ابني كان مريضاً", "link", "يوسف الحربي", "صف يوسف الحربي", "966551110050"), (r.Text, r.Kind, r.StudentName, r.ClassName, r.SenderMobile));
-        Assert.Equal((msg.Body, "absent", (int?)91), (r.SourceMessage, r.SourceKind, r.SourceRecordId));
+        Assert.Equal((msg.Body, "absent", (int?)rec), (r.SourceMessage, r.SourceKind, r.SourceRecordId));
         Assert.Equal(unread + 1, await Api.GetUnreadRepliesCountAsync());
         await Api.MarkReplyReadAsync(r.Id);
         await Api.SaveReplyNoteAsync(r.Id, "تم التواصل");
