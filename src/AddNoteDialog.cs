@@ -179,7 +179,8 @@ public class AddNoteDialog : FormDialog
         // The file name depends only on the format, so each print of the same format overwrites
         // the previous file in the temp folder.
         var file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "note-" + format + ".pdf");
-        await System.IO.File.WriteAllBytesAsync(file, pdf);
+        try { await System.IO.File.WriteAllBytesAsync(file, pdf); }
+        catch (System.IO.IOException) { await Info("تعذّر", "تعذّر حفظ ملف الطباعة."); return; }
         // If the system cannot open the PDF, the user is told the saved path instead, so the slip
         // can still be opened by hand.
         try { if (Avalonia.Controls.TopLevel.GetTopLevel(this) is { } top) await top.Launcher.LaunchUriAsync(new Uri(file)); }
