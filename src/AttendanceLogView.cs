@@ -304,6 +304,7 @@ namespace MidaLix.Views
             _rows.Children.Clear();
             if (_view.Count == 0)
             {
+                ++_renderGen;
                 _rows.Children.Add(new TextBlock { Text = "لا توجد سجلات مطابقة.", FontSize = 13, Foreground = Res("TextMuted"), Margin = new Avalonia.Thickness(0, 24), HorizontalAlignment = HorizontalAlignment.Center });
                 _suppress = true; _chkAll.IsChecked = false; _suppress = false;
                 UpdateStats();
