@@ -8,6 +8,7 @@ using Avalonia.Media;
 using MidaLix.Services;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Material.Icons;
 using Material.Icons.Avalonia;
@@ -244,7 +245,7 @@ public class CustomScheduleDialog : FormDialog
     {
         // Both zeros go to the picker's GetDate. The value is stored as Gregorian yyyy-MM-dd,
         // which is also the format BuildBody sends.
-        var iso = _datePick.GetDate(0, 0).ToString("yyyy-MM-dd");
+        var iso = _datePick.GetDate(0, 0).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
         // Adding the same date twice leaves a single entry; the chips are still redrawn.
         if (!_dates.Contains(iso)) _dates.Add(iso);
         RenderDates();
