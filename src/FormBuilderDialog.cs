@@ -18,6 +18,7 @@ public class FormBuilderDialog : Window
     /// Null for a new form; set to the id of the form being edited.
     /// </summary>
     private readonly int? _formId;
+    private readonly FormDto? _existing;
     private readonly TextBox _title;
     private readonly TextBox _aiDesc;
     private readonly StackPanel _fields;
@@ -57,6 +58,7 @@ public class FormBuilderDialog : Window
     public FormBuilderDialog(FormDto? existing)
     {
         _formId = existing?.Id;
+        _existing = existing;
 
         Title = existing == null ? "نموذج جديد" : "تعديل النموذج";
         Width = 620;
@@ -405,8 +407,8 @@ public class FormBuilderDialog : Window
         {
             Id = _formId ?? 0,
             Title = _title.Text.Trim(),
-            AllowEdit = true,
-            Kind = "custom",
+            AllowEdit = _existing?.AllowEdit ?? true,
+            Kind = _existing?.Kind ?? "custom",
             Fields = fields,
         };
         // _formId set means edit and update; null means create.
