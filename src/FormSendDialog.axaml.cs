@@ -17,6 +17,7 @@ public class FormSendDialog : Window
     private readonly Button _send;
     private List<ClassDto> _classes = new();
     private List<StudentDto> _recipients = new();
+    private int _loadSeq;
 
     public FormSendDialog(int formId, string title)
     {
@@ -42,7 +43,7 @@ public class FormSendDialog : Window
         _class.Items.Add(new ComboBoxItem { Content = "كل الطلاب", Tag = (int?)null });
         _class.SelectedIndex = 0;
         // Also fires when a class is picked before Init has finished, so LoadRecipients can run
-        // twice and the later reply overwrites _recipients and the count.
+        // twice; only the reply of the latest call updates _recipients and the count.
         _class.SelectionChanged += async (_, _) => await LoadRecipients();
         body.Children.Add(_class);
         _count = new TextBlock { FontSize = 12, Foreground = Brush.Parse("#2f6fed") };
@@ -89,8 +90,10 @@ public class FormSendDialog : Window
 
     private async Task LoadRecipients()
     {
+        int seq = ++_loadSeq;
         int? cid = (_class.SelectedItem as ComboBoxItem)?.Tag as int?;
         var students = await ApiClient.Instance.GetStudentsAsync(classId: cid);
+        if (seq != _loadSeq) return;
         // Only students with a non-blank mobile are kept, so the count shows, for example, 18 of
         // 25 students when 7 have no number.
         _recipients = students.Where(s => !string.IsNullOrWhiteSpace(s.Mobile)).ToList();
