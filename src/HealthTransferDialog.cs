@@ -117,7 +117,9 @@ public class HealthTransferDialog : FormDialog
         if (bytes == null) { await Info("تعذّر", "تعذّر إنشاء النموذج. تأكد من الاتصال بالخادم."); return; }
         // A fixed file name in the temp folder means each generation overwrites the previous PDF.
         string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "health-transfer.pdf");
-        await System.IO.File.WriteAllBytesAsync(path, bytes);
+        try { await System.IO.File.WriteAllBytesAsync(path, bytes); }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        { await Info("تعذّر", "تعذّر حفظ النموذج. أغلق الملف المفتوح ثم أعد المحاولة."); return; }
         bool opened = false;
         // opened is set even when no top-level is found, so the saved-path message appears only
         // when launching throws.
