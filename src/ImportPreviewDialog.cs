@@ -127,14 +127,19 @@ public class ImportPreviewDialog : Window
         };
         root.Children.Add(card);
 
-        // Select all overwrites every row's tick and then redraws the whole list, so individual
+        // Select all overwrites every row's tick and then updates each row's checkbox, so individual
         // ticks made before are lost.
         _selectAll.IsCheckedChanged += (_, _) =>
         {
             if (_building) return;
             var v = _selectAll.IsChecked == true;
+            _building = true;
             foreach (var r in _rows) r.Selected = v;
-            Rebuild();
+            foreach (var b in _list.Children.OfType<Border>())
+                if (b.Child is Grid g)
+                    foreach (var c in g.Children.OfType<CheckBox>()) c.IsChecked = v;
+            _building = false;
+            UpdateCount();
         };
 
         Rebuild();
