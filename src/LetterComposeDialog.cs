@@ -274,7 +274,11 @@ public class LetterComposeDialog : FormDialog
         var stats = new Dictionary<int, StudentStatsDto>();
         if (usesCalc)
         {
-            var all = await ApiClient.Instance.GetStudentStatsAsync(recips.Select(r => r.Id), PickedDate(_dFromY, _dFromM, _dFromD), PickedDate(_dToY, _dToM, _dToD));
+            var from = PickedDate(_dFromY, _dFromM, _dFromD);
+            var to = PickedDate(_dToY, _dToM, _dToD);
+            if ((from == null && AllSet(_dFromY, _dFromM, _dFromD)) || (to == null && AllSet(_dToY, _dToM, _dToD)))
+            { await Info("تنبيه", "التاريخ المحدد غير موجود في هذا الشهر الهجري."); return; }
+            var all = await ApiClient.Instance.GetStudentStatsAsync(recips.Select(r => r.Id), from, to);
             // Each returned row must carry a distinct StudentId, because ToDictionary throws on a
             // repeat.
             stats = all.ToDictionary(r => r.StudentId, r => r);
@@ -319,16 +323,22 @@ public class LetterComposeDialog : FormDialog
         var pdf = await ApiClient.Instance.PostReportAsync("api/reports/parent-form", req);
         // A null result means the server produced no PDF, and nothing is written.
         if (pdf == null) { await Info("تعذّر", "تعذّر إنشاء الخطاب. تأكد من الاتصال بالخادم."); return; }
+        var written = false;
         try
         {
             // The name is fixed, so each run overwrites the previous file in the temp folder. The
             // preview uses its own name so it never replaces a full batch.
             var path = Path.Combine(Path.GetTempPath(), fileName);
             await File.WriteAllBytesAsync(path, pdf);
+            written = true;
             var top = TopLevel.GetTopLevel(this);
             if (top != null) await top.Launcher.LaunchUriAsync(new Uri(path));
         }
-        catch { await Info("تم الحفظ", "تم حفظ الخطاب في مجلد المؤقتات."); }
+        catch
+        {
+            if (written) await Info("تم الحفظ", "تم حفظ الخطاب في مجلد المؤقتات.");
+            else await Info("تعذّر", "تعذّر حفظ الخطاب. قد يكون الملف السابق مفتوحاً في برنامج آخر.");
+        }
     }
 
     private Button ToolBtn(object content, string tip, Action? onClick)
@@ -555,6 +565,9 @@ public class LetterComposeDialog : FormDialog
     }
 
     private static void Put(Grid g, int col, Control c) { Grid.SetColumn(c, col); g.Children.Add(c); }
+
+    private static bool AllSet(ComboBox y, ComboBox m, ComboBox d) =>
+        y.SelectedIndex > 0 && m.SelectedIndex > 0 && d.SelectedIndex > 0;
 
     private static Control Field(string label, Control control) =>
         new StackPanel { Spacing = 4, Children = { new TextBlock { Text = label, FontSize = 13, FontWeight = FontWeight.SemiBold, Foreground = Res("TextSecondary") }, control } };
