@@ -85,7 +85,7 @@ namespace MidaLix.Views
             _percent = new TextBlock
             {
                 Text = "",
-                IsVisible = false,
+                IsVisible = determinate,
                 FontSize = 30,
                 FontWeight = FontWeight.ExtraBold,
                 Foreground = Tok("TextPrimary"),
@@ -167,8 +167,8 @@ namespace MidaLix.Views
         public void SetProgress(int done, int total)
         {
             // The switch to determinate happens once: spinning stops and the angle is reset to the
-            // top. A dialog built with determinate true skips this and never shows the percentage
-            // text.
+            // top. A dialog built with determinate true skips this; its percentage text is visible
+            // from the start.
             if (!_determinate)
             {
                 _determinate = true;
