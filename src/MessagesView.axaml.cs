@@ -15,6 +15,7 @@ public partial class MessagesView : UserControl
     private readonly List<Recipient> _recipients = new();
     private List<TemplateDto> _templates = new();
     private string _channel = "whatsapp";
+    private bool _channelChosen;
     private TextBox _body = null!;
     private TextBlock _count = null!, _cost = null!, _recipBadge = null!;
     private ComboBox _template = null!;
@@ -92,8 +93,9 @@ public partial class MessagesView : UserControl
         _template.SelectedIndex = 0;
 
         // القناة الافتراضية تتبع نوع الدفع في الاشتراك الحالي.
-        var subscription = await ApiClient.Instance.GetSubscriptionAsync();
-        _channel = subscription?.SubscriptionPayType == "whatsapp" ? "whatsapp" : "sms";
+        var subscription = _channelChosen ? null : await ApiClient.Instance.GetSubscriptionAsync();
+        if (!_channelChosen) _channel = subscription?.SubscriptionPayType == "whatsapp" ? "whatsapp" : "sms";
+        _channelChosen = true;
         // _channel is already set, so the channel handler is muted while the combo is synced to
         // it. A null subscription or any pay type other than whatsapp selects sms.
         _suppressAll = true;
@@ -205,6 +207,7 @@ public partial class MessagesView : UserControl
     private void OnChannelChanged(object? sender, SelectionChangedEventArgs e)
     {
         if (_suppressAll) return;
+        _channelChosen = true;
         // An item without a string Tag is treated as sms.
         _channel = (_channelCombo.SelectedItem as ComboBoxItem)?.Tag as string ?? "sms";
         UpdateCounter();
