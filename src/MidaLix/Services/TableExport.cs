@@ -54,7 +54,8 @@ public static class TableExport
 
     /// <summary>Renders the same document to a PNG image.</summary>
     public static void PdfPng(string pngPath, string title, string[] headers, List<string[]> rows, PdfHeader? header = null, double[]? weights = null, bool landscape = true)
-        => BuildPdf(title, headers, rows, header, weights, landscape).GenerateImages(_ => pngPath);
+        => BuildPdf(title, headers, rows, header, weights, landscape).GenerateImages(i => i == 0 ? pngPath
+            : Path.Combine(Path.GetDirectoryName(pngPath) ?? "", Path.GetFileNameWithoutExtension(pngPath) + "_" + (i + 1) + Path.GetExtension(pngPath)));
 
     private static Document BuildPdf(string title, string[] headers, List<string[]> rows, PdfHeader? header, double[]? weights, bool landscape) => Document.Create(doc =>
     {
