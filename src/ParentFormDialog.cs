@@ -224,6 +224,7 @@ public class ParentFormDialog : FormDialog
             {
                 ["{FullName}"] = s.Name, ["{First}"] = Ui.FirstName(s.Name), ["{Class}"] = s.Class ?? "", ["{Section}"] = s.Section ?? "",
                 ["{SchoolName}"] = ApiClient.Instance.SchoolName, ["{date}"] = hijri, ["{dayname}"] = day,
+                ["{الجنسية}"] = s.Nationality ?? "{الجنسية}",
             }) + fieldsBlock,
         }).ToList();
         // Only the free-form "letter" kind is sent without a signature block; every template kind
@@ -235,7 +236,8 @@ public class ParentFormDialog : FormDialog
         // The file name depends only on the kind, so generating the same kind again overwrites the
         // earlier PDF in the temp folder.
         var path = Path.Combine(Path.GetTempPath(), "parent-form-" + _kind + ".pdf");
-        await File.WriteAllBytesAsync(path, bytes);
+        try { await File.WriteAllBytesAsync(path, bytes); }
+        catch (IOException) { await Info("تعذّر", "تعذّر حفظ النموذج. أغلق الملف المفتوح ثم أعد المحاولة."); return; }
         // If the launcher throws, the user is shown the saved path instead. With no top-level
         // there is neither a launch nor a message, but the file is still written.
         try { var top = TopLevel.GetTopLevel(this); if (top is not null) await top.Launcher.LaunchUriAsync(new Uri(path)); }
