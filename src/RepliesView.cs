@@ -38,6 +38,7 @@ public class RepliesView : UserControl
         root.Children.Add(head);
 
         _sub = new TextBlock();
+        titles.Children.Add(_sub);
 
         var card = new DockPanel();
         _classCombo = Green(new ComboBox { Width = 150 });
