@@ -261,7 +261,7 @@ public class ReplyDetailDialog : FormDialog
             _preview = new Image { MaxHeight = 300, Stretch = Avalonia.Media.Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Stretch };
             var box = new Border { CornerRadius = new CornerRadius(10), Padding = new Thickness(6), Background = Tok("InputBg"),
                 BorderBrush = Tok("InputBorder"), BorderThickness = new Thickness(1), Child = _preview, HorizontalAlignment = HorizontalAlignment.Stretch };
-            _preview.DoubleTapped += async (_, _) => await OpenOrPrint(_images[0], false);   // تكبير
+            _preview.DoubleTapped += async (_, _) => await OpenOrPrint(_preview.Tag as ReplyAttachmentDto ?? _images[0], false);   // تكبير
             host.Children.Add(box);
             _ = LoadPreview(_images[0]);
             if (_images.Count > 1)
@@ -303,7 +303,7 @@ public class ReplyDetailDialog : FormDialog
         if (_preview is null) return;
         var bytes = await ApiClient.Instance.GetReplyAttachmentAsync(a.Id);
         if (bytes is null) return;
-        try { using var ms = new MemoryStream(bytes); _preview.Source = new Avalonia.Media.Imaging.Bitmap(ms); }
+        try { using var ms = new MemoryStream(bytes); _preview.Source = new Avalonia.Media.Imaging.Bitmap(ms); _preview.Tag = a; }
         catch { /* ملف غير صالح للمعاينة */ }
     }
 
