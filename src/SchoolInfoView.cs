@@ -72,7 +72,7 @@ public class SchoolInfoView : UserControl
         sec3.Children.Add(Hint("نص الترويسة — السطر الأخير هو اسم المدرسة ويتحدّث تلقائياً عند تغييره (يظهر أعلى الكشوف والخطابات)"));
         _print = new TextBox
         {
-            MinHeight = 90, Text = HeaderTopLines,
+            MinHeight = 90, Text = HeaderTopLines + "\n",
             AcceptsReturn = true, TextWrapping = TextWrapping.Wrap,
             VerticalContentAlignment = VerticalAlignment.Top,
             CornerRadius = new CornerRadius(10), FontSize = 13.5,
