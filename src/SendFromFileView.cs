@@ -224,11 +224,13 @@ public class SendFromFileView : UserControl
         _path.Text = path;
         // Parsing runs off the UI thread. Any exception, whatever its kind, is reported as an
         // unreadable file, and the previous preview stays on screen.
-        try { _table = await Task.Run(() => SheetTable.Parse(path)); }
+        SheetTable table;
+        try { table = await Task.Run(() => SheetTable.Parse(path)); }
         catch { await Info("تعذّر القراءة", "تعذّر قراءة الملف. تأكّد أنه Excel/CSV صالح."); return; }
         // A file with headers but no data rows is refused too, since there is nothing to select.
-        if (_table.Headers.Count == 0 || _table.Rows.Count == 0)
+        if (table.Headers.Count == 0 || table.Rows.Count == 0)
         { await Info("لا توجد بيانات", "لم يُعثر على صفّ عناوين وبيانات في الملف."); return; }
+        _table = table;
         BuildTableUi(); BuildVarMenu(); UpdateCount();
     }
 
