@@ -221,9 +221,10 @@ public class StagesView : UserControl
         // stays selected.
         if (_selectedStageId < 0 && _stages.Count > 0) _selectedStageId = _stages[0].Id;
         RebuildStages();
-        // Sections are not reloaded here, so after a stage delete the section list still shows the
-        // previous stage's sections until another stage is clicked.
+        // Sections are reloaded too, so after a stage delete the section list follows the new
+        // selection.
         await ReloadClasses();
+        await ReloadSections();
     }
 
     private async Task ReloadSections()
