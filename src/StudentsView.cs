@@ -263,7 +263,7 @@ public class StudentsView : EntityListView<StudentsView.Student>
             AcademicNo = string.IsNullOrEmpty(dlg.VAcademic) ? null : dlg.VAcademic,
             Nationality = dlg.VNationality,
             Notes = dlg.VNotes,
-            ClassId = dlg.VClassId, SectionId = dlg.VSectionId, Status = "نشط",
+            ClassId = dlg.VClassId, SectionId = dlg.VSectionId, Status = s?.Status ?? "نشط",
         };
         if (s == null) await ApiClient.Instance.CreateStudentAsync(dto);
         else await ApiClient.Instance.UpdateStudentAsync(s.Id, dto);
