@@ -167,6 +167,7 @@ namespace MidaLix.Views
             _suppress = true; _chkAll.IsChecked = false; _suppress = false;
             if (_view.Count == 0)
             {
+                ++_renderGen;
                 _rows.Children.Add(new TextBlock { Text = "لا توجد سجلات مطابقة.", FontSize = 13, Foreground = Res("TextMuted"), Margin = new Thickness(0, 24), HorizontalAlignment = HorizontalAlignment.Center });
                 UpdateStats();
                 return;
