@@ -31,7 +31,7 @@ public class HealthTransferDialog : FormDialog
         WindowDecorations = WindowDecorations.None;
 
         string hToday = Ui.HijriDate(DateTime.Today);
-        string gToday = DateTime.Today.ToString("yyyy-MM-dd");
+        string gToday = DateTime.Today.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
         int hy = HijriYear(DateTime.Today);
         // The default school year is written as current Hijri year then the year before, e.g.
         // 1446-1445.
