@@ -161,7 +161,8 @@ public class AddBehaviorDialog : FormDialog
             else
             {
                 var file = Path.Combine(Path.GetTempPath(), "behavior-form.pdf");
-                await File.WriteAllBytesAsync(file, pdf);
+                try { await File.WriteAllBytesAsync(file, pdf); }
+                catch (IOException) { await Info("تعذّر", "تعذّر حفظ النموذج. أغلق الملف المفتوح ثم أعد المحاولة."); Close(true); return; }
                 try { await Launcher.LaunchUriAsync(new Uri(file)); }
                 catch { await Info("تم الحفظ", "تم حفظ النموذج في:\n" + file); }
             }

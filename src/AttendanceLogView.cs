@@ -499,7 +499,8 @@ namespace MidaLix.Views
             // The file name depends only on the mode, so each print overwrites the previous PDF of
             // the same kind in the temp folder.
             var file = Path.Combine(Path.GetTempPath(), $"{_mode}.pdf");
-            await File.WriteAllBytesAsync(file, bytes);
+            try { await File.WriteAllBytesAsync(file, bytes); }
+            catch (IOException) { await Info("تعذّر", "تعذّر حفظ الكشف. أغلق الملف المفتوح ثم أعد المحاولة."); return; }
             try
             {
                 var top = TopLevel.GetTopLevel(this);

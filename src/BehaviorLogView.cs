@@ -286,7 +286,8 @@ namespace MidaLix.Views
             var bytes = await ApiClient.Instance.GetReportAsync("api/reports/behavior" + (q.Count > 0 ? "?" + string.Join("&", q) : ""));
             if (bytes == null) { await Info("تعذّر", "تعذّر إنشاء الكشف. تأكد من الاتصال بالخادم."); return; }
             var file = Path.Combine(Path.GetTempPath(), "behavior.pdf");
-            await File.WriteAllBytesAsync(file, bytes);
+            try { await File.WriteAllBytesAsync(file, bytes); }
+            catch (IOException) { await Info("تعذّر", "تعذّر حفظ الكشف. أغلق الملف المفتوح ثم أعد المحاولة."); return; }
             try { await owner.Launcher.LaunchUriAsync(new Uri(file)); }
             catch { await Info("تم الحفظ", $"تم حفظ الكشف في:\n{file}"); }
         }

@@ -516,7 +516,8 @@ public class MowazbaFormDialog : FormDialog
         // The file name depends only on the kind, so generating the same kind again overwrites the
         // previous PDF in the temp folder.
         var path = Path.Combine(Path.GetTempPath(), $"mowazba-{_kind}.pdf");
-        await File.WriteAllBytesAsync(path, bytes);
+        try { await File.WriteAllBytesAsync(path, bytes); }
+        catch (IOException) { await Info("تعذّر", "تعذّر حفظ النموذج. أغلق الملف المفتوح ثم أعد المحاولة."); return; }
         // If the system launcher throws, the user is told where the file was saved instead. The
         // dialog closes in both cases.
         try

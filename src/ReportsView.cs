@@ -148,11 +148,9 @@ public class ReportsView : UserControl
     {
         if (pdf == null) { await Info("تعذّر", failure); return; }
         var path = Path.Combine(Path.GetTempPath(), fileName);
-        try
-        {
-            await File.WriteAllBytesAsync(path, pdf);
-            if (TopLevel.GetTopLevel(this) is { } top) await top.Launcher.LaunchUriAsync(new Uri(path));
-        }
+        try { await File.WriteAllBytesAsync(path, pdf); }
+        catch (IOException) { await Info("تعذّر", "تعذّر حفظ الكشف. أغلق الملف المفتوح ثم أعد المحاولة."); return; }
+        try { if (TopLevel.GetTopLevel(this) is { } top) await top.Launcher.LaunchUriAsync(new Uri(path)); }
         catch { await Info("تم الحفظ", "تم حفظ الكشف في:\n" + path); }
     }
 
