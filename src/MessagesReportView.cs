@@ -187,6 +187,7 @@ public class MessagesReportView : UserControl
         // Reentry guard shared with Export. While a load or export runs, further clicks on show,
         // clear, apply or export return immediately instead of overlapping requests.
         if (_busy) return;
+        if (NoSuchDay(_fromD, _fromM, _fromY) || NoSuchDay(_toD, _toM, _toY)) { await Info("تنبيه", "التاريخ المحدد غير موجود في هذا الشهر الهجري."); return; }
         _busy = true;
         var win = TopLevel.GetTopLevel(this) as Window;
         // A progress dialog needs an owning window. The first load, started from the constructor
@@ -290,6 +291,7 @@ public class MessagesReportView : UserControl
         // nothing.
         if (_total == 0) { await Info("لا بيانات", "لا توجد رسائل لتصديرها."); return; }
         if (_busy) return;
+        if (NoSuchDay(_fromD, _fromM, _fromY) || NoSuchDay(_toD, _toM, _toY)) { await Info("تنبيه", "التاريخ المحدد غير موجود في هذا الشهر الهجري."); return; }
 
         string reportTitle = "تقرير الرسائل المرسلة";
         bool landscape = true;
@@ -521,9 +523,12 @@ public class MessagesReportView : UserControl
         // Any blank part drops that bound entirely, and the request is sent without it.
         if (gd == 0 || gm == 0 || gy == 0) return null;
         // A day that does not exist in the chosen Hijri month, such as day 30 of a 29-day month,
-        // is caught here and treated as no bound instead of an error.
+        // is caught here and reads as null; LoadAsync and Export refuse it first (NoSuchDay).
         try { return Ui.FromHijri(gy, gm, gd); } catch { return null; }
     }
+
+    /// <summary>True when every part is picked but that day is not in the Hijri month.</summary>
+    private bool NoSuchDay(ComboBox d, ComboBox m, ComboBox y) => TagOf(d) > 0 && TagOf(m) > 0 && TagOf(y) > 0 && ReadDate(d, m, y) == null;
 
     /// <summary>
     /// No selection, or a tag that is not an int, reads as 0.
