@@ -21,7 +21,7 @@ namespace MidaLix.Views
             : this(null, null, null, null, null, null, null, null) { }
 
         public AddEditStudentDialog(string? name, string? no = null, string? nationalId = null, string? mobile = null,
-                                    int? classId = null, int? sectionId = null, string? mobile2 = null, string? notes = null)
+                                    int? classId = null, int? sectionId = null, string? mobile2 = null, string? notes = null, string? nationality = null)
         {
             InitializeComponent();
 
@@ -56,6 +56,8 @@ namespace MidaLix.Views
                 Title = "تعديل بيانات طالب";
                 _name.Text = name; _nationalId.Text = nationalId ?? ""; _mobile.Text = mobile ?? ""; _mobile2.Text = mobile2 ?? "";
                 _academic.Text = no ?? ""; _notes.Text = notes ?? "";
+                var nat = this.FindControl<ComboBox>("CmbNationality")!;
+                nat.SelectedItem = nat.Items.OfType<ComboBoxItem>().FirstOrDefault(i => i.Content as string == nationality) ?? nat.SelectedItem;
                 this.FindControl<TextBlock>("HeaderTitle")!.Text = "تعديل بيانات الطالب";
             }
 

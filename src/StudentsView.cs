@@ -18,7 +18,7 @@ public class StudentsView : EntityListView<StudentsView.Student>
         public int Id;
         public int? StageId, ClassId, SectionId;
         public required string Name, No, NationalId, Mobile, ClassName, Section, Status;
-        public string? Mobile2, Notes;
+        public string? Mobile2, Notes, Nationality;
         public bool Selected;
         public bool Archived;
     }
@@ -239,7 +239,7 @@ public class StudentsView : EntityListView<StudentsView.Student>
             Id = d.Id, Name = d.Name,
             No = string.IsNullOrEmpty(d.AcademicNo) ? d.Id.ToString() : d.AcademicNo!,
             NationalId = d.NationalId ?? "",
-            Mobile = d.Mobile ?? "", Mobile2 = d.Mobile2, Notes = d.Notes,
+            Mobile = d.Mobile ?? "", Mobile2 = d.Mobile2, Notes = d.Notes, Nationality = d.Nationality,
             StageId = d.StageId, ClassId = d.ClassId, SectionId = d.SectionId,
             ClassName = d.ClassId is int cid && classes.TryGetValue(cid, out var n) ? n : "",
             Section = d.SectionId is int sid && sections.TryGetValue(sid, out var sn) ? sn : "",
@@ -252,7 +252,7 @@ public class StudentsView : EntityListView<StudentsView.Student>
     {
         if (TopLevel.GetTopLevel(this) is not Window win) return;
         var dlg = s == null ? new AddEditStudentDialog()
-            : new AddEditStudentDialog(s.Name, s.No, s.NationalId, s.Mobile, s.ClassId, s.SectionId, s.Mobile2, s.Notes);
+            : new AddEditStudentDialog(s.Name, s.No, s.NationalId, s.Mobile, s.ClassId, s.SectionId, s.Mobile2, s.Notes, s.Nationality);
         if (!await Modal.ShowDialogAsync<bool>(dlg, win)) return;
         var dto = new StudentDto
         {
