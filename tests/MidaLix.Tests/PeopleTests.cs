@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using ClosedXML.Excel;
@@ -151,6 +152,20 @@ public class PeopleTests
         var k = Assert.Single(StudentImport.BuildRows(sheet, 0, 1, 2, -1, -1, 3, -1));
         Assert.Equal(("خالد سعد", "0544332211", "الأول", null), (k.Name, k.Mobile, k.ClassCode, k.Section));
         File.Delete(xlsx); File.Delete(csv);
+    }
+
+    [AvaloniaFact]
+    public async Task ImportPreviewWithSelectAllClearedImportsNothing()
+    {
+        var owner = new Window();
+        owner.Show();
+        var dlg = new ImportPreviewDialog("الطلاب", new() { Row("ماجد", "الأول", "1"), Row("نايف", "الأول", "2") });
+        var picked = dlg.ShowDialog<List<StudentImportRow>?>(owner);
+        dlg.GetLogicalDescendants().OfType<CheckBox>().Single(c => c.Tag as string == "تحديد الكل").IsChecked = false;
+        Assert.All(dlg.GetLogicalDescendants().OfType<CheckBox>(), c => Assert.False(c.IsChecked));
+        dlg.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == "✓  استيراد (" + Ar.Num(0) + ")").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Empty((await picked)!);
+        owner.Close();
     }
 
     [AvaloniaFact]

@@ -1,8 +1,13 @@
 extern alias server;
 using System.Net;
 using System.Text;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using server::MidaLix.Server;
 using MidaLix.Services;
+using MidaLix.Views;
 using UglyToad.PdfPig;
 using Xunit;
 
@@ -166,6 +171,22 @@ public class ReportTests
 
         await Api.DeleteShortLinkAsync(link.Id);
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(link.ShortUrl)).StatusCode);
+    }
+
+    [AvaloniaFact]
+    public async Task FormBuilderSavesAnEditedFormWithItsOwnSettings()
+    {
+        await TestServer.EnsureAsync();
+        var id = await Api.CreateFormAsync(new() { Title = "استبيان مقفل", AllowEdit = false, Kind = "survey", Fields = new() { new() { Label = "الرأي", Type = "text" } } });
+        var owner = new Window();
+        owner.Show();
+        var dlg = new FormBuilderDialog(await Api.GetFormAsync(id));
+        var closed = dlg.ShowDialog<bool>(owner);
+        dlg.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == "حفظ كمسودة").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.True(await closed);
+        var saved = (await Api.GetFormAsync(id))!;
+        Assert.Equal((false, "survey", "الرأي"), (saved.AllowEdit, saved.Kind, saved.Fields.Single().Label));
+        owner.Close();
     }
 
     [Fact]
