@@ -362,13 +362,11 @@ public partial class MessagesView : UserControl
         var summaryLine = _channel == "sms"
             ? $"إجمالي الرسائل المطلوبة: {ToArabic(totalMessages)} رسالة"
             : "تُرسل عبر واتساب (لا تُحسب من رصيد الرسائل القصيرة)";
-        var decimalChoice = await new SendConfirmDialog(rows.Count, distinctMobiles, duplicates, via, rows[0].Name ?? "", rows[0].Body, summaryLine).ShowDialog<string>(win);
-        if (string.IsNullOrEmpty(decimalChoice)) return;
+        var choice = await new SendConfirmDialog(rows.Count, distinctMobiles, duplicates, via, rows[0].Name ?? "", rows[0].Body, summaryLine).ShowDialog<string>(win);
+        if (string.IsNullOrEmpty(choice)) return;
         // The dialog result "unique" keeps the first row for each mobile. A null or empty result
         // cancels. Any other value sends every row, duplicates included.
-        IEnumerable<(string Mobile, string Name, string Body, int? StudentId, int? SourceRecordId, DateTime? SourceRecordDate, string? SourceKind)> toSend2 =
-            decimalChoice == "unique" ? rows.GroupBy(x => x.Mobile).Select(g => g.First()) : rows;
-        var sendRows = toSend2.ToList();
+        var sendRows = (choice == "unique" ? rows.GroupBy(x => x.Mobile).Select(g => g.First()) : rows).ToList();
 
         if (_channel == "sms")
         {
