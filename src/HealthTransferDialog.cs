@@ -83,7 +83,7 @@ public class HealthTransferDialog : FormDialog
         };
         // The scrim is attached only after opening, when Owner is set, and is disposed on close so
         // the owner is not left dimmed.
-        Opened += (_, _) => { if (Owner is Window w1) _scrim = Modal.AttachScrim(w1); };
+        Opened += (_, _) => { if (Owner is Window ownerWin) _scrim = Modal.AttachScrim(ownerWin); };
         Closed += (_, _) => { _scrim?.Dispose(); _scrim = null; };
     }
 

@@ -78,8 +78,8 @@ public static class Modal
             return new Detach(null);
         }
 
-        var state1 = States.GetValue(owner, static _ => new ScrimState());
-        if (state1.Count == 0)
+        var scrimState = States.GetValue(owner, static _ => new ScrimState());
+        if (scrimState.Count == 0)
         {
             // zIndex raises the scrim above the rest of the layer's content.
             var scrim = new Border { Background = ScrimBrush, ZIndex = 10_000 };
@@ -99,11 +99,11 @@ public static class Modal
             sync(null, EventArgs.Empty);
 
             layer.Children.Add(scrim);
-            state1.Layer = layer;
-            state1.Scrim = scrim;
-            state1.Sync = sync;
+            scrimState.Layer = layer;
+            scrimState.Scrim = scrim;
+            scrimState.Sync = sync;
         }
-        state1.Count++;
+        scrimState.Count++;
 
         return new Detach(() => Release(owner));
     }

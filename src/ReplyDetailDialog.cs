@@ -142,18 +142,18 @@ public class ReplyDetailDialog : FormDialog
             side.Children.Add(attSec);
         }
 
-        var replySec2 = Section(MaterialIconKind.ReplyOutline, "الرد على ولي الأمر", out var replyBody2);
+        var answerSec = Section(MaterialIconKind.ReplyOutline, "الرد على ولي الأمر", out var answerBody);
         _replyLbl = new TextBlock { Text = "يُرسل لولي الأمر حسب اشتراككم", FontSize = 11, Foreground = Tok("TextFaint") };
-        replyBody2.Children.Add(_replyLbl);
+        answerBody.Children.Add(_replyLbl);
         _reply = new TextBox { MinHeight = 56, CornerRadius = new CornerRadius(10), FontSize = 13.5,
             Background = Tok("InputBg"), BorderBrush = Tok("InputBorder"), AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap,
             VerticalContentAlignment = VerticalAlignment.Top, Watermark = "اكتب ردّك على ولي الأمر…", Margin = new Thickness(0, 4, 0, 0) };
-        replyBody2.Children.Add(_reply);
+        answerBody.Children.Add(_reply);
         _sendReply = new Button { Content = IconText(MaterialIconKind.SendOutline, "إرسال الرد لولي الأمر", Brushes.White), Classes = { "primary" },
             Height = 44, HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 7, 0, 0) };
         _sendReply.Click += async (_, _) => await SendReply();
-        replyBody2.Children.Add(_sendReply);
-        side.Children.Add(replySec2);
+        answerBody.Children.Add(_sendReply);
+        side.Children.Add(answerSec);
 
         _ = LoadChannelAsync();
 
