@@ -283,7 +283,7 @@ public class EditAttendanceDialog : FormDialog
     // ---- helpers ----
     private static string? Sel(ComboBox c) => (c.SelectedItem as ComboBoxItem)?.Content as string;
     private static void SelectText(ComboBox c, string val) =>
-        c.SelectedItem = c.Items.Cast<ComboBoxItem>().FirstOrDefault(i => (string)i.Content! == val) ?? (object?)c.SelectedItem;
+        c.SelectedItem = c.Items.Cast<ComboBoxItem>().FirstOrDefault(i => (string)i.Content! == val) ?? c.SelectedItem;
     /// <summary>
     /// Returns 1 when nothing is selected or the tag is not an int.
     /// </summary>

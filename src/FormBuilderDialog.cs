@@ -230,7 +230,7 @@ public class FormBuilderDialog : Window
         foreach (var (m, b) in _modeBtns)
         {
             bool on = m == mode;
-            var fg = on ? (IBrush)Brushes.White : Res("TextSecondary");
+            var fg = on ? Brushes.White : Res("TextSecondary");
             b.Background = on ? Res("BrandPrimary") : Res("CardBg");
             b.Foreground = fg;
             b.CornerRadius = new CornerRadius(8);

@@ -44,13 +44,13 @@ public class ResultsView : UserControl
         entry.Children.Add(Field("الطالب", _cmbStudent = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch }));
         // entry.Children[^1] is the Field panel just added, so the column is placed on that
         // wrapper rather than on the inner ComboBox or TextBox.
-        Grid.SetColumn((Control)entry.Children[^1], 0);
+        Grid.SetColumn(entry.Children[^1], 0);
         entry.Children.Add(Field("المادة", _cmbSubject = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch }));
-        Grid.SetColumn((Control)entry.Children[^1], 2);
+        Grid.SetColumn(entry.Children[^1], 2);
         entry.Children.Add(Field("الدرجة", _grade = new TextBox { Width = 80, Height = 32, VerticalContentAlignment = VerticalAlignment.Center }));
-        Grid.SetColumn((Control)entry.Children[^1], 4);
+        Grid.SetColumn(entry.Children[^1], 4);
         entry.Children.Add(Field("من", _max = new TextBox { Width = 70, Height = 32, Text = "100", VerticalContentAlignment = VerticalAlignment.Center }));
-        Grid.SetColumn((Control)entry.Children[^1], 6);
+        Grid.SetColumn(entry.Children[^1], 6);
         var btnMat = new Button
         {
             Classes = { "tool" },

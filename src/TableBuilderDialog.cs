@@ -41,11 +41,11 @@ public class TableBuilderDialog : FormDialog
 
         var root = new StackPanel { Margin = new Thickness(20, 16), Spacing = 12 };
         root.Children.Add(new TextBlock { Text = "بنّاء جدول داخل الخطاب", FontSize = 19,
-            FontWeight = FontWeight.ExtraBold, Foreground = (IBrush)Tok("TextPrimary") });
+            FontWeight = FontWeight.ExtraBold, Foreground = Tok("TextPrimary") });
         root.Children.Add(new TextBlock
         {
             Text = "أول صف يُعدّ رأس الجدول. يمكنك إدراج متغيّرات مثل {FullName} داخل الخلايا.",
-            FontSize = 13.5, Foreground = (IBrush)Tok("TextMuted"), TextWrapping = TextWrapping.Wrap
+            FontSize = 13.5, Foreground = Tok("TextMuted"), TextWrapping = TextWrapping.Wrap
         });
 
         _cols = Num(1, 6, 2);
@@ -63,7 +63,7 @@ public class TableBuilderDialog : FormDialog
         _grid = new Grid();
         root.Children.Add(new Border
         {
-            Background = (IBrush)Tok("CardBg"), BorderBrush = (IBrush)Tok("CardBorder"),
+            Background = Tok("CardBg"), BorderBrush = Tok("CardBorder"),
             BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(10),
             Padding = new Thickness(10), Child = _grid
         });
@@ -86,7 +86,7 @@ public class TableBuilderDialog : FormDialog
 
         Content = new Border
         {
-            Background = Brushes.White, BorderBrush = (IBrush)Tok("CardBorder"),
+            Background = Brushes.White, BorderBrush = Tok("CardBorder"),
             BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(16),
             Margin = new Thickness(16), ClipToBounds = true,
             BoxShadow = Avalonia.Media.BoxShadows.Parse("0 24 70 -12 #59000000"),
@@ -119,7 +119,7 @@ public class TableBuilderDialog : FormDialog
                 var tb = new TextBox
                 {
                     Margin = new Thickness(2), FontSize = 12.5, CornerRadius = new CornerRadius(8),
-                    Background = (IBrush)Tok("InputBg"), BorderBrush = (IBrush)Tok("InputBorder"),
+                    Background = Tok("InputBg"), BorderBrush = Tok("InputBorder"),
                     VerticalContentAlignment = VerticalAlignment.Center,
                     Watermark = r == 0 ? "رأس" : ""
                 };
@@ -155,8 +155,8 @@ public class TableBuilderDialog : FormDialog
         var cb = new ComboBox
         {
             HorizontalAlignment = HorizontalAlignment.Stretch, Height = 44,
-            CornerRadius = new CornerRadius(10), Background = (IBrush)Tok("InputBg"),
-            BorderBrush = (IBrush)Tok("InputBorder"), FontSize = 13.5,
+            CornerRadius = new CornerRadius(10), Background = Tok("InputBg"),
+            BorderBrush = Tok("InputBorder"), FontSize = 13.5,
             VerticalContentAlignment = VerticalAlignment.Center
         };
         for (int i = from; i <= to; i++) cb.Items.Add(new ComboBoxItem { Content = Ar.Num(i) });
@@ -178,7 +178,7 @@ public class TableBuilderDialog : FormDialog
         new StackPanel { Spacing = 4, Children =
         {
             new TextBlock { Text = label, FontSize = 13, FontWeight = FontWeight.SemiBold,
-                Foreground = (IBrush)Tok("TextSecondary") },
+                Foreground = Tok("TextSecondary") },
             control
         }};
 

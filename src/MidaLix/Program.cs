@@ -419,10 +419,10 @@ class Program
             System.Threading.Thread.Sleep(50);
         }
 
-        var bmp = Avalonia.Headless.HeadlessWindowExtensions.CaptureRenderedFrame((Avalonia.Controls.TopLevel)window)!;
+        var bmp = Avalonia.Headless.HeadlessWindowExtensions.CaptureRenderedFrame(window)!;
         // File.Create overwrites an existing file at the output path.
         using var fs = System.IO.File.Create(outPath);
-        ((Avalonia.Media.Imaging.Bitmap)bmp).Save(fs);
+        bmp.Save(fs);
         Console.WriteLine("Saved screenshot to " + System.IO.Path.GetFullPath(outPath));
     }
 
