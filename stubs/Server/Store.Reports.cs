@@ -79,7 +79,7 @@ public partial class Store
         bool In(DateTime d) => (from == null || d.Date >= from.Value.Date) && (to == null || d.Date <= to.Value.Date);
         var recs = Attendance.Where(r => r.StudentId == studentId && In(r.Date)).ToList();
         var beh = Behavior.Where(b => b.StudentId == studentId && In(b.Date)).ToList();
-        var violations = beh.Where(b => b.BehaviorType == "مخالفة").ToList();
+        var violations = beh.Where(b => b.BehaviorType == BehaviorViolation).ToList();
         return new StudentStatsDto
         {
             StudentId = studentId,
@@ -88,7 +88,7 @@ public partial class Store
             LateMinutes = recs.Where(r => r.Status == "late").Sum(r => LateMinutes(r.Notes)),
             Notes = recs.Count(r => r.Status == "note"),
             Behavior = violations.Count,
-            Positive = beh.Count(b => b.BehaviorType == "ايجابية"),
+            Positive = beh.Count(b => b.BehaviorType == BehaviorPositive),
             Deduction = (int)Math.Round(recs.Where(r => r.Status is "absent" or "late").Sum(r => r.Degree) + violations.Sum(b => b.Deduction), MidpointRounding.AwayFromZero),
         };
     }
