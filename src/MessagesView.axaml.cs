@@ -93,9 +93,12 @@ public partial class MessagesView : UserControl
         _template.SelectedIndex = 0;
 
         // القناة الافتراضية تتبع نوع الدفع في الاشتراك الحالي.
-        var subscription = _channelChosen ? null : await ApiClient.Instance.GetSubscriptionAsync();
-        if (!_channelChosen) _channel = subscription?.SubscriptionPayType == "whatsapp" ? "whatsapp" : "sms";
-        _channelChosen = true;
+        if (!_channelChosen)
+        {
+            var subscription = await ApiClient.Instance.GetSubscriptionAsync();
+            _channel = subscription?.SubscriptionPayType == "whatsapp" ? "whatsapp" : "sms";
+            _channelChosen = true;
+        }
         // _channel is already set, so the channel handler is muted while the combo is synced to
         // it. A null subscription or any pay type other than whatsapp selects sms.
         _suppressAll = true;
