@@ -426,27 +426,20 @@ namespace MidaLix.Views
             // A null result means the request failed. Any other result is written as the PDF.
             var bytes = await ApiClient.Instance.PostReportAsync("api/reports/flexible", payload);
             if (bytes == null) { await Info("تعذّر", "تعذّر إنشاء الكشف. تأكد من الاتصال بالخادم."); return; }
-            // This covers both the file write and the viewer launch. If the write throws, the user
-            // is told the file could not be saved; if only the launch throws, the user sees the
-            // fallback message instead.
-            var written = false;
+            // The file name is fixed, so each generation overwrites the previous file in the temp
+            // folder. If the write throws, the user is told the file could not be saved; if only
+            // the viewer launch throws, the user sees the fallback message instead.
+            var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "flexible-report.pdf");
+            try { await System.IO.File.WriteAllBytesAsync(path, bytes); }
+            catch { await Info("تعذّر", "تعذّر حفظ الكشف. قد يكون الملف السابق مفتوحاً في برنامج آخر."); return; }
             try
             {
-                // The file name is fixed, so each generation overwrites the previous file in the
-                // temp folder.
-                var path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "flexible-report.pdf");
-                await System.IO.File.WriteAllBytesAsync(path, bytes);
-                written = true;
                 var top = TopLevel.GetTopLevel(this);
                 // An absolute path becomes a file URI. Without a top level the file is written but
                 // not opened.
                 if (top != null) await top.Launcher.LaunchUriAsync(new Uri(path));
             }
-            catch
-            {
-                if (!written) await Info("تعذّر", "تعذّر حفظ الكشف. قد يكون الملف السابق مفتوحاً في برنامج آخر.");
-                else await Info("تم الحفظ", "تم حفظ الكشف في مجلد المؤقتات.");
-            }
+            catch { await Info("تم الحفظ", "تم حفظ الكشف في مجلد المؤقتات."); }
         }
 
         Control DatePicker(out ComboBox y, out ComboBox m, out ComboBox d)

@@ -323,22 +323,17 @@ public class LetterComposeDialog : FormDialog
         var pdf = await ApiClient.Instance.PostReportAsync("api/reports/parent-form", req);
         // A null result means the server produced no PDF, and nothing is written.
         if (pdf == null) { await Info("تعذّر", "تعذّر إنشاء الخطاب. تأكد من الاتصال بالخادم."); return; }
-        var written = false;
+        // The name is fixed, so each run overwrites the previous file in the temp folder. The
+        // preview uses its own name so it never replaces a full batch.
+        var path = Path.Combine(Path.GetTempPath(), fileName);
+        try { await File.WriteAllBytesAsync(path, pdf); }
+        catch { await Info("تعذّر", "تعذّر حفظ الخطاب. قد يكون الملف السابق مفتوحاً في برنامج آخر."); return; }
         try
         {
-            // The name is fixed, so each run overwrites the previous file in the temp folder. The
-            // preview uses its own name so it never replaces a full batch.
-            var path = Path.Combine(Path.GetTempPath(), fileName);
-            await File.WriteAllBytesAsync(path, pdf);
-            written = true;
             var top = TopLevel.GetTopLevel(this);
             if (top != null) await top.Launcher.LaunchUriAsync(new Uri(path));
         }
-        catch
-        {
-            if (written) await Info("تم الحفظ", "تم حفظ الخطاب في مجلد المؤقتات.");
-            else await Info("تعذّر", "تعذّر حفظ الخطاب. قد يكون الملف السابق مفتوحاً في برنامج آخر.");
-        }
+        catch { await Info("تم الحفظ", "تم حفظ الخطاب في مجلد المؤقتات."); }
     }
 
     private Button ToolBtn(object content, string tip, Action? onClick)
