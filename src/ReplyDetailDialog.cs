@@ -307,6 +307,8 @@ public class ReplyDetailDialog : FormDialog
         catch { /* ملف غير صالح للمعاينة */ }
     }
 
+    private static readonly string[] OpenableTypes = { ".pdf", ".jpg", ".jpeg", ".png", ".webp", ".gif", ".bmp", ".heic", ".doc", ".docx", ".xls", ".xlsx", ".txt" };
+
     private static bool IsImage(ReplyAttachmentDto a) =>
         (a.ContentType ?? "").StartsWith("image", StringComparison.OrdinalIgnoreCase) ||
         new[] { ".jpg", ".jpeg", ".png", ".webp", ".gif" }.Any(e => (a.FileName ?? "").EndsWith(e, StringComparison.OrdinalIgnoreCase));
@@ -347,6 +349,8 @@ public class ReplyDetailDialog : FormDialog
 
     private async Task OpenOrPrint(ReplyAttachmentDto a, bool print)
     {
+        // Only documents and images are handed to the shell; a program or script sent as an attachment is not run.
+        if (!OpenableTypes.Contains(Path.GetExtension(a.FileName ?? ""), StringComparer.OrdinalIgnoreCase)) { await Info("تعذّر", "لا يُفتح هذا النوع من المرفقات."); return; }
         var bytes = await ApiClient.Instance.GetReplyAttachmentAsync(a.Id);
         if (bytes is null) { await Info("تعذّر", "تعذّر تنزيل المرفق."); return; }
         try

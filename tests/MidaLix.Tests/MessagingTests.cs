@@ -306,6 +306,26 @@ public class MessagingTests
         Assert.Null(await Api.GetReplyAttachmentAsync(-1));
     }
 
+    [AvaloniaFact]
+    public async Task ReplyAttachmentThatIsNotADocumentOrImageIsNotOpened()
+    {
+        await TestServer.EnsureAsync();
+        var s = AddStudent("ماجد العنزي", "0551110051");
+        await Api.EnqueueOutboundAsync("sms", "custom", new List<(string, string?, string, int?, int?, DateTime?, string?)>
+            { ("0551110051", null, "تأخر ماجد اليوم", s, Db.NextId(), DateTime.Today, "late") }, null, true, null, "student");
+        var link = (await Find(Api.GetOutboundAsync(), o => o.Recipient == "966551110051")).Body!.Split('\n')[^1];
+        using var form = new MultipartFormDataContent { { new StringContent("مرفق"), "text" }, { new ByteArrayContent(new byte[] { 77, 90 }), "files", "أداة.exe" } };
+        Assert.True((await Http.PostAsync(link, form)).IsSuccessStatusCode);
+        var r = (await Api.GetRepliesAsync()).First(x => x.StudentId == s);
+
+        var dlg = new ReplyDetailDialog(r);
+        dlg.Show();
+        ButtonWith(dlg, "فتح").RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await Until(() => dlg.OwnedWindows.OfType<ConfirmDialog>().Any());
+        Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), $"selvofen_{r.Attachments.Single().Id}_أداة.exe")));
+        dlg.Close();
+    }
+
     [Fact]
     public async Task SmsAccountsAreVerifiedAndTheDefaultOneIsActive()
     {
