@@ -40,6 +40,7 @@ public class AddEditSubUserDialog : FormDialog
     private List<ClassDto> _allClasses = new();
     private readonly Dictionary<string, CheckBox> _perms = new();
     private readonly bool _edit;
+    private readonly SubUserInit _existing;
 
     public string VName => _name.Text?.Trim() ?? "";
     public string VUsername => _username.Text?.Trim() ?? "";
@@ -54,20 +55,22 @@ public class AddEditSubUserDialog : FormDialog
     /// <summary>خيار «تحقق من الرصيد قبل الإرسال».</summary>
     public bool VCheckBalance => _checkBalance.IsChecked == true;
     /// <summary>
-    /// Null means no stage limit, either from the "all" entry or before the async load has filled
-    /// the box.
+    /// Null means no stage limit, from the "all" entry; until the async load has filled the box the
+    /// stored limit is kept.
     /// </summary>
-    public int? VScopeStageId => (_stage.SelectedItem as ComboBoxItem)?.Tag as int?;
+    public int? VScopeStageId => _stage.SelectedItem is ComboBoxItem ci ? ci.Tag as int? : _existing?.ScopeStageId;
     /// <summary>
-    /// Null means no class limit; the class is not checked against the chosen stage here.
+    /// Null means no class limit; the class is not checked against the chosen stage here. Until the
+    /// async load has filled the box the stored limit is kept.
     /// </summary>
-    public int? VScopeClassId => (_class.SelectedItem as ComboBoxItem)?.Tag as int?;
+    public int? VScopeClassId => _class.SelectedItem is ComboBoxItem ci ? ci.Tag as int? : _existing?.ScopeClassId;
 
     public AddEditSubUserDialog(SubUserInit existing = null)
     {
         // Edit mode is fixed at construction and decides the title, the password label, whether
         // the username is editable and whether a password is required.
         _edit = existing != null;
+        _existing = existing;
         Title = _edit ? "تعديل مستخدم فرعي" : "إضافة مستخدم فرعي";
         Width = 470; SizeToContent = SizeToContent.Height; CanResize = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -192,6 +195,9 @@ public class AddEditSubUserDialog : FormDialog
         // Every class is fetched once so that changing the stage filters locally instead of
         // calling the API again.
         _allClasses = await ApiClient.Instance.GetClassesAsync(null); // كل الصفوف
+        // A failed request comes back as an empty list: the boxes then stay empty and the stored
+        // limits are kept rather than read as none.
+        if (stages.Count == 0 && existing?.ScopeStageId != null || _allClasses.Count == 0 && existing?.ScopeClassId != null) return;
         _stage.Items.Clear();
         _stage.Items.Add(new ComboBoxItem { Content = "كل المراحل", Tag = (int?)null });
         foreach (var s in stages) _stage.Items.Add(new ComboBoxItem { Content = s.Name, Tag = s.Id });

@@ -55,6 +55,29 @@ public class PeopleTests
         await TestServer.EnsureAsync();
     }
 
+    [AvaloniaFact]
+    public async Task SubUserDialogKeepsTheStoredLimitsUntilTheScopeLoads()
+    {
+        var stage = await NewStageAsync("مرحلة الحدود");
+        await Api.CreateClassAsync("صف الحدود", stage);
+        var cls = (await Api.GetClassesAsync(stage)).Single().Id;
+        var init = new SubUserInit("مساعد", "helper3", null, true, Array.Empty<string>(), 0, false, stage, cls);
+        var dlg = new AddEditSubUserDialog(init);
+        Assert.Equal((stage, cls), (dlg.VScopeStageId, dlg.VScopeClassId));     // saved before the boxes load
+        for (int i = 0; i < 100 && dlg.GetLogicalDescendants().OfType<ComboBox>().Last().ItemCount < 2; i++) { await Task.Delay(50); Dispatcher.UIThread.RunJobs(); }
+        Assert.Equal((stage, cls), (dlg.VScopeStageId, dlg.VScopeClassId));
+
+        // Signed out, the requests fail: the limits are not read as none.
+        Api.Logout();
+        try
+        {
+            var failed = new AddEditSubUserDialog(init);
+            for (int i = 0; i < 20; i++) { await Task.Delay(50); Dispatcher.UIThread.RunJobs(); }
+            Assert.Equal((stage, cls), (failed.VScopeStageId, failed.VScopeClassId));
+        }
+        finally { await TestServer.EnsureAsync(); }
+    }
+
     [Fact]
     public async Task OverviewCountsFollowMergeAndMove()
     {
