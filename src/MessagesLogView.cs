@@ -225,6 +225,7 @@ public class MessagesLogView : UserControl
                 await System.Threading.Tasks.Task.Run(() => TableExport.Xlsx(savePath, "حالة الرسائل المرسلة", headers, rows));
             }
         }
+        catch (Exception ex) { await Info("تعذّر التصدير", ex.Message); return; }
         finally
         {
             load.Close();
