@@ -13,6 +13,8 @@ namespace MidaLix.Views
         private readonly TextBox _name, _nationalId, _mobile, _mobile2, _academic, _notes;
         private readonly TextBlock _errName, _errNationalId, _errMobile, _errMobile2;
         private readonly ComboBox _cmbClass, _cmbSection;
+        // The student's stored class and section, read until the server lists fill their boxes.
+        private int? _storedClassId, _storedSectionId;
 
         // Veil laid over this form while a child dialog is open.
         Border? IDialogVeil.DialogVeil => this.FindControl<Border>("FormVeil");
@@ -45,8 +47,9 @@ namespace MidaLix.Views
 
             // Not awaited, because a constructor cannot await. Until the server lists arrive, the
             // combo boxes show their XAML items, which carry no Tag, so VClassId and VSectionId
-            // read null. The classId and sectionId to preselect are handed over here, before any
-            // edit values are set.
+            // read the stored ids. The classId and sectionId to preselect are handed over here,
+            // before any edit values are set.
+            _storedClassId = classId; _storedSectionId = sectionId;
             _ = LoadRefDataAsync(classId, sectionId);
 
             // A non-null name, even an empty one, switches to edit mode. The parameterless
@@ -84,18 +87,22 @@ namespace MidaLix.Views
         public string VNationality => (this.FindControl<ComboBox>("CmbNationality")?.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "";
         public string VNotes      => this.FindControl<TextBox>("TxtNotes")?.Text?.Trim() ?? "";
         /// <summary>
-        /// The "none" entry and the XAML placeholders both yield null.
+        /// The "none" entry yields null; the XAML placeholders yield the stored id.
         /// </summary>
-        public int? VClassId      => (_cmbClass.SelectedItem as ComboBoxItem)?.Tag as int?;
-        public int? VSectionId    => (_cmbSection.SelectedItem as ComboBoxItem)?.Tag as int?;
+        public int? VClassId      => (_cmbClass.SelectedItem as ComboBoxItem)?.Tag as int? ?? _storedClassId;
+        public int? VSectionId    => (_cmbSection.SelectedItem as ComboBoxItem)?.Tag as int? ?? _storedSectionId;
 
         private async Task LoadRefDataAsync(int? classId, int? sectionId)
         {
             await ApiClient.Instance.EnsureLoginAsync();
             var classes  = await ApiClient.Instance.GetClassesAsync(null);
             var sections = await ApiClient.Instance.GetSectionsAsync(null);
+            // A failed request comes back as an empty list: the boxes then keep their placeholders
+            // and the stored class and section are kept rather than read as none.
+            if (classes.Count == 0 && classId != null || sections.Count == 0 && sectionId != null) return;
             Fill(_cmbClass,   classes.Select(c => (c.Id, c.Name)), classId);
             Fill(_cmbSection, sections.Select(s => (s.Id, s.Name)), sectionId);
+            _storedClassId = _storedSectionId = null;
         }
 
         /// <summary>
@@ -144,6 +151,7 @@ namespace MidaLix.Views
             // Reselects the new class by its trimmed name. With duplicate names the first match
             // wins. If nothing matches, Fill falls back to "none".
             Fill(_cmbClass, classes.Select(c => (c.Id, c.Name)), classes.FirstOrDefault(c => c.Name == name)?.Id);
+            _storedClassId = null;
         }
 
         private async void OnAddSection(object? sender, RoutedEventArgs e)
@@ -155,6 +163,7 @@ namespace MidaLix.Views
             if (!r.IsSuccessStatusCode) return;
             var sections = await ApiClient.Instance.GetSectionsAsync(null);
             Fill(_cmbSection, sections.Select(s => (s.Id, s.Name)), sections.FirstOrDefault(s => s.Name == name)?.Id);
+            _storedSectionId = null;
         }
 
         /// <summary>Runs validation on the current (already-filled) dialog without saving or closing.</summary>

@@ -56,24 +56,28 @@ public class PeopleTests
     }
 
     [AvaloniaFact]
-    public async Task SubUserDialogKeepsTheStoredLimitsUntilTheScopeLoads()
+    public async Task EditDialogsKeepTheStoredStageClassAndSectionUntilTheirListsLoad()
     {
         var stage = await NewStageAsync("مرحلة الحدود");
         await Api.CreateClassAsync("صف الحدود", stage);
+        await Api.CreateSectionAsync("فصل الحدود", stage);
         var cls = (await Api.GetClassesAsync(stage)).Single().Id;
+        var sec = (await Api.GetSectionsAsync(stage)).Single().Id;
         var init = new SubUserInit("مساعد", "helper3", null, true, Array.Empty<string>(), 0, false, stage, cls);
-        var dlg = new AddEditSubUserDialog(init);
-        Assert.Equal((stage, cls), (dlg.VScopeStageId, dlg.VScopeClassId));     // saved before the boxes load
-        for (int i = 0; i < 100 && dlg.GetLogicalDescendants().OfType<ComboBox>().Last().ItemCount < 2; i++) { await Task.Delay(50); Dispatcher.UIThread.RunJobs(); }
-        Assert.Equal((stage, cls), (dlg.VScopeStageId, dlg.VScopeClassId));
+        (int?, int?, int?, int?) Read(AddEditSubUserDialog u, AddEditStudentDialog st) => (u.VScopeStageId, u.VScopeClassId, st.VClassId, st.VSectionId);
 
-        // Signed out, the requests fail: the limits are not read as none.
+        var (user, student) = (new AddEditSubUserDialog(init), new AddEditStudentDialog("طالب", classId: cls, sectionId: sec));
+        Assert.Equal((stage, cls, cls, sec), Read(user, student));      // saved before the lists load
+        for (int i = 0; i < 100 && !(user.GetLogicalDescendants().OfType<ComboBox>().Last().SelectedItem is ComboBoxItem { Tag: int } && student.FindControl<ComboBox>("CmbSection")!.SelectedItem is ComboBoxItem { Tag: int }); i++) { await Task.Delay(50); Dispatcher.UIThread.RunJobs(); }
+        Assert.Equal((stage, cls, cls, sec), Read(user, student));
+
+        // Signed out, the requests fail: the stored values are not read as none.
         Api.Logout();
         try
         {
-            var failed = new AddEditSubUserDialog(init);
+            (user, student) = (new AddEditSubUserDialog(init), new AddEditStudentDialog("طالب", classId: cls, sectionId: sec));
             for (int i = 0; i < 20; i++) { await Task.Delay(50); Dispatcher.UIThread.RunJobs(); }
-            Assert.Equal((stage, cls), (failed.VScopeStageId, failed.VScopeClassId));
+            Assert.Equal((stage, cls, cls, sec), Read(user, student));
         }
         finally { await TestServer.EnsureAsync(); }
     }
